@@ -1,0 +1,8 @@
+namespace RaltaRio.JOTDR
+{
+    class ObjectCollision
+    {
+        public GameObject otherGameObject;
+        public bool cancelCollision;
+    }
+}
