@@ -756,7 +756,7 @@ namespace RaltaRio.Sound
 			return soundInstance;
 		}
 
-		public void SetVolume(float gainMultiplier, float? fadeRate, float? delay)
+		public void SetVolume(float gainMultiplier, float? fadeRate = null, float? delay = null)
 		{
 			if (gainMultiplier < 0f)
 			{

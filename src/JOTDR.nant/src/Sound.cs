@@ -198,7 +198,7 @@ namespace RaltaRio.Sound
 			this.pitch = pitch;
 		}
 
-		public void Play(bool interruptIfAlreadyPlaying, bool loop, float? fadeInTime)
+		public void Play(bool interruptIfAlreadyPlaying, bool loop = false, float? fadeInTime = null)
 		{
 			attemptPlay = true;
 			interrupt = interruptIfAlreadyPlaying;
