@@ -1,8 +1,6 @@
 using System;
 using System.Drawing;
 using OgreDotNet;
-using DotNetKeyboard;
-using Microsoft.DirectX.Direct3D;
 using System.Xml.Serialization;
 
 namespace RaltaRio.GUI

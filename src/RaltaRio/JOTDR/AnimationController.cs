@@ -456,13 +456,13 @@ namespace RaltaRio.JOTDR
                     }
                     else if (stopAnimationOption == StopAnimationOption.Fade)
                     {
-                        animation.currentFadeOutTime = animation.fadeOutTime;                        
+                        animation.currentFadeOutTime = 0;                        
                     }
                     else if (stopAnimationOption == StopAnimationOption.WaitTillEnd)
                     {
                         if (animation.animationState.Length - animation.animationState.TimePosition > animation.fadeOutTime)
                         {
-                            animation.currentFadeOutTime = animation.fadeOutTime;
+                            animation.loop = animation.animationState.Loop = false;
                         }
                         else
                         {

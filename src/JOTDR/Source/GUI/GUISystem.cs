@@ -115,7 +115,7 @@ namespace RaltaRio.GUI
         {
             foreach (Overlay o in overlays)
             {
-                if (overlay.ZOrder < o.ZOrder)
+                if (overlay.ZOrder > o.ZOrder)
                 {
                     overlays.AddBefore(overlays.Find(o), overlay);
                     return;
@@ -129,7 +129,7 @@ namespace RaltaRio.GUI
             LinkedList<Glyph> glyphs = new LinkedList<Glyph>();
             string currentLine;
             string[] splitLine;
-            StreamReader fd = new StreamReader("GUI\\MainFont.fontdef");
+            StreamReader fd = new StreamReader("GUI/MainFont.fontdef");
             do
             {
                 currentLine = fd.ReadLine();

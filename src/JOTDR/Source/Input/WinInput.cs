@@ -1,5 +1,4 @@
 using Microsoft.DirectX;
-using Microsoft.DirectX.DirectInput;
 
 namespace RaltaRio.JOTDR
 {
