@@ -1,4 +1,5 @@
 using System;
+using RaltaRio.Sound;
 
 using System.Collections.Generic;
 using System.IO;
@@ -13,8 +14,8 @@ using System.Xml;
 namespace RaltaRio.JOTDR
 {
     using RaltaRio.CustomExceptions;
-    using RaltaRio.Sound;
     using System.Security.Cryptography;
+    using Vector3 = Microsoft.DirectX.Vector3;
 
     class Level
     {
@@ -150,7 +151,7 @@ namespace RaltaRio.JOTDR
 
             try
             {
-                story.Load(storyPath + "\\" + storyID + ".story.xml");
+                story.Load(storyPath + "/" + storyID + ".story.xml");
             }
             catch
             {
@@ -955,7 +956,7 @@ namespace RaltaRio.JOTDR
             #region Load Story and Objectives
 
             XmlNodeList stories = story.GetElementsByTagName("story");
-            XmlNodeList storyTranslationText = mainApplication.GetStoryTranslation(storyPath + "\\" + storyID + ".story.xml", stories.Item(0).Attributes["originalLanguageID"].Value);
+            XmlNodeList storyTranslationText = mainApplication.GetStoryTranslation(storyPath + "/" + storyID + ".story.xml", stories.Item(0).Attributes["originalLanguageID"].Value);
 
             if (chapterNode.Attributes["introductionTextID"] != null)
             {
@@ -2394,16 +2395,16 @@ namespace RaltaRio.JOTDR
 
         private string FindResource(string resourceName)
         {
-            if (File.Exists(storyPath + "\\" + resourceName))
+            if (File.Exists(storyPath + "/" + resourceName))
             {
-                return storyPath + "\\" + resourceName;
+                return storyPath + "/" + resourceName;
             }
 
             foreach (string extraDirectory in extraResourceDirectories)
             {
-                if (File.Exists(extraDirectory + "\\" + resourceName))
+                if (File.Exists(extraDirectory + "/" + resourceName))
                 {
-                    return extraDirectory + "\\" + resourceName;
+                    return extraDirectory + "/" + resourceName;
                 }
             }
             throw new ResourceNotFoundException();

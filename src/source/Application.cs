@@ -671,7 +671,7 @@ namespace RaltaRio.JOTDR
                     if (folder.EndsWith(".xml"))
                     {
                         string folderToUse;
-                        if (folder.StartsWith(".\\"))
+                        if (folder.StartsWith("." + Path.DirectorySeparatorChar))
                             folderToUse = folder.Substring(2);
                         else
                             folderToUse = folder;
@@ -1113,7 +1113,7 @@ namespace RaltaRio.JOTDR
 
             if (currentState == DCState.InGame)
             {
-                inputEvents.AddLast(new MouseReleaseEvent(e.ButtonID));
+                inputEvents.AddLast(new MouseReleaseEvent((int)e.ButtonID));
             }
             else
             {
@@ -1137,7 +1137,7 @@ namespace RaltaRio.JOTDR
 
             if (currentState == DCState.InGame)
             {
-                inputEvents.AddLast(new MousePressEvent(e.ButtonID));
+                inputEvents.AddLast(new MousePressEvent((int)e.ButtonID));
                 return;
             }
             else
@@ -1258,7 +1258,7 @@ namespace RaltaRio.JOTDR
                 mRoot.StartRendering();
         }
 
-        public void AddTransition(bool fadeOut, TransitionDelegate transitionDelegate, bool lockTransition)
+        public void AddTransition(bool fadeOut, TransitionDelegate transitionDelegate, bool lockTransition = false)
         {
             Transition transition = new Transition();
             transition.fadeOut = fadeOut;
@@ -1776,7 +1776,7 @@ namespace RaltaRio.JOTDR
             {
                 foreach (Story story in basicStoryInformation)
                 {
-                    string storyFile = story.fullPath + "\\" + story.storyID + ".story.xml";
+                    string storyFile = story.fullPath + "/" + story.storyID + ".story.xml";
                     XmlDocument storyXml = new XmlDocument();
                     storyXml.Load(storyFile);
                     XmlNodeList storyNode = storyXml.GetElementsByTagName("story");

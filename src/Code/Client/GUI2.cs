@@ -319,8 +319,8 @@ namespace RaltaRio.JOTDR {
             this.invertMouseLabel.Text = Application.GetMiscTranslationText("menuInvertMousePitch");
             this.invertMouseValue.TopButtonText = Application.GetMiscTranslationText("menuOn");
             this.invertMouseValue.BottomButtonText = Application.GetMiscTranslationText("menuOff");
-            this.mouseSensitivityHorizontalLabel.Text = Application.GetMiscTranslationText("mouseSensitivityHorizontal");
-            this.mouseSensitivityVerticalLabel.Text = Application.GetMiscTranslationText("mouseSensitivityVertical");
+            this.mouseSensitivityHorizontalLabel.Text = Application.GetMiscTranslationText("menuMouseSensitivityHorizontal");
+            this.mouseSensitivityVerticalLabel.Text = Application.GetMiscTranslationText("menuMouseSensitivityVertical");
             this.controlsNotesLabel.Text = Application.GetMiscTranslationText("menuControlsNotes");
             
             this.difficultyEasyButton.Text = Application.GetMiscTranslationText("menuDifficultyEasy");

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Microsoft.DirectX;
 using ODE;
 using ODE.Geoms;
-using ODE.Collision;
 using OgreDotNet;
 
 namespace RaltaRio.JOTDR

@@ -6,7 +6,6 @@ using OgreDotNet;
 using ODE;
 using ODE.Geoms;
 using ODE.Joints;
-using ODE.Collision;
 using RaltaRio.Sound;
 
 namespace RaltaRio.JOTDR
