@@ -206,8 +206,11 @@ namespace OgreDotNet
         {
         }
 
+        private ShadowTechnique shadowTechnique = ShadowTechnique.SHADOWTYPE_NONE;
+
         public void SetShadowTechnique(ShadowTechnique technique)
         {
+            shadowTechnique = technique;
         }
 
         public void SetShadowFarDistance(float distance)

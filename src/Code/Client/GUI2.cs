@@ -358,6 +358,8 @@ namespace RaltaRio.JOTDR {
             this.inGameHitPointsLabel.Text = Application.GetMiscTranslationText("hitPointsBar");
             this.inGameTimeLeftLabel.Text = Application.GetMiscTranslationText("timeLeftBar");
 
+            if (this.demoPageOverlay == null) // the demo pages are made when Quit shows them, in the language of that time
+                return;
             this.demoLabel1_1.Text = Application.GetMiscTranslationText("menuDemo1_1");
             this.demoLabel1_2.Text = Application.GetMiscTranslationText("menuDemo1_2");
             this.demoLabel2_1.Text = Application.GetMiscTranslationText("menuDemo2_1");
