@@ -2245,7 +2245,7 @@ namespace RaltaRio.JOTDR
                     float b = Vector3.Dot(pointPosition, direction);
                     float c = Vector3.Dot(pointPosition, pointPosition) - 4900;
                     float d = (b * b) - c;
-                    if (d > 0)
+                    if (d > 0 && b < 0)
                     {
                         //It hit, but is it a friendly
                         ObjectSide objectSide;

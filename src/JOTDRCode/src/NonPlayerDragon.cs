@@ -110,6 +110,7 @@ namespace RaltaRio.JOTDR
             this.name = name;
 
             this.mesh = mesh;
+            this.hitPoints = hitPoints;
 
             if (level.mainApplication.userSettings.difficultyLevel == DifficultyLevel.Advanced)
             {
