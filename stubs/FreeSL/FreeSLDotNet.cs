@@ -1,5 +1,4 @@
 // Stand-in for FreeSL (sound library, SWIG .NET binding): a device of fixed source count whose sounds, buffers, listener and master volume are kept in managed memory; nothing is decoded or heard.
-using System;
 using System.Collections.Generic;
 
 public static class FreeSLDotNet
@@ -22,7 +21,6 @@ public static class FreeSLDotNet
     // The stand-in device's number of sources.
     private const int maxSources = 32;
 
-    private static object deviceLock = new object();
     private static uint lastID = 0;
     private static Dictionary<uint, SoundState> sounds = new Dictionary<uint, SoundState>();
     private static Dictionary<uint, string> buffers = new Dictionary<uint, string>();
@@ -36,14 +34,17 @@ public static class FreeSLDotNet
     private static float[] listenerVelocity = new float[3];
     private static float[] listenerOrientation = new float[] { 0f, 0f, -1f, 0f, 1f, 0f };
 
+    // The sound of that id; an id that is not (or no longer) a sound gets a state of its own that nothing keeps,
+    // so that calls on it change nothing and read it as silent.
     private static SoundState FindSound(uint obj)
     {
         SoundState sound;
-        if (sounds.TryGetValue(obj, out sound))
+        if (!sounds.TryGetValue(obj, out sound))
         {
-            return sound;
+            sound = new SoundState();
+            sound.gain = 0f;
         }
-        return null;
+        return sound;
     }
 
     private static uint AddSound(SoundState sound)
@@ -55,30 +56,21 @@ public static class FreeSLDotNet
 
     public static bool fslInit(FSL_SOUND_SYSTEM val)
     {
-        lock (deviceLock)
-        {
-            soundSystem = val;
-            volume = 1f;
-            return true;
-        }
+        soundSystem = val;
+        volume = 1f;
+        return true;
     }
 
     public static void fslShutDown()
     {
-        lock (deviceLock)
-        {
-            sounds.Clear();
-            buffers.Clear();
-            autoUpdate = false;
-        }
+        sounds.Clear();
+        buffers.Clear();
+        autoUpdate = false;
     }
 
     public static void fslSetAutoUpdate(bool a)
     {
-        lock (deviceLock)
-        {
-            autoUpdate = a;
-        }
+        autoUpdate = a;
     }
 
     public static int fslGetMaxSources()
@@ -88,105 +80,68 @@ public static class FreeSLDotNet
 
     public static void fslSetVolume(float gain_mult)
     {
-        lock (deviceLock)
-        {
-            volume = gain_mult;
-        }
+        volume = gain_mult;
     }
 
     public static void fslSetMetersPerUnit(float meters)
     {
-        lock (deviceLock)
-        {
-            metersPerUnit = meters;
-        }
+        metersPerUnit = meters;
     }
 
     public static void fslSetListenerEnvironmentPreset(FSL_LISTENER_ENVIRONMENT type)
     {
-        lock (deviceLock)
-        {
-            listenerEnvironment = type;
-        }
+        listenerEnvironment = type;
     }
 
     public static void fslSetListenerPosition(float x, float y, float z)
     {
-        lock (deviceLock)
-        {
-            listenerPosition = new float[] { x, y, z };
-        }
+        listenerPosition = new float[] { x, y, z };
     }
 
     public static void fslSetListenerVelocity(float x, float y, float z)
     {
-        lock (deviceLock)
-        {
-            listenerVelocity = new float[] { x, y, z };
-        }
+        listenerVelocity = new float[] { x, y, z };
     }
 
     public static void fslSetListenerOrientation(float atx, float aty, float atz, float upx, float upy, float upz)
     {
-        lock (deviceLock)
-        {
-            listenerOrientation = new float[] { atx, aty, atz, upx, upy, upz };
-        }
+        listenerOrientation = new float[] { atx, aty, atz, upx, upy, upz };
     }
 
     public static uint fslCreateEmptySound()
     {
-        lock (deviceLock)
-        {
-            return AddSound(new SoundState());
-        }
+        return AddSound(new SoundState());
     }
 
     public static uint fslStreamSound(string file)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = new SoundState();
-            sound.stream = true;
-            return AddSound(sound);
-        }
+        SoundState sound = new SoundState();
+        sound.stream = true;
+        return AddSound(sound);
     }
 
     public static uint fslLoadBuffer(string file)
     {
-        lock (deviceLock)
-        {
-            lastID++;
-            buffers.Add(lastID, file);
-            return lastID;
-        }
+        lastID++;
+        buffers.Add(lastID, file);
+        return lastID;
     }
 
     public static void fslDestroyBuffer(uint obj)
     {
-        lock (deviceLock)
-        {
-            buffers.Remove(obj);
-        }
+        buffers.Remove(obj);
     }
 
     public static void fslFreeAllBuffers()
     {
-        lock (deviceLock)
-        {
-            buffers.Clear();
-        }
+        buffers.Clear();
     }
 
     public static void fslSetSoundBuffer(uint obj, uint buffer)
     {
-        lock (deviceLock)
+        if (buffers.ContainsKey(buffer))
         {
-            SoundState sound = FindSound(obj);
-            if (sound != null && buffers.ContainsKey(buffer))
-            {
-                sound.buffer = buffer;
-            }
+            FindSound(obj).buffer = buffer;
         }
     }
 
@@ -197,201 +152,96 @@ public static class FreeSLDotNet
 
     public static void fslFreeSound(uint obj, bool remove_buffer)
     {
-        lock (deviceLock)
+        SoundState sound = FindSound(obj);
+        if (remove_buffer && sound.buffer.HasValue)
         {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                if (remove_buffer && sound.buffer.HasValue)
-                {
-                    buffers.Remove(sound.buffer.Value);
-                }
-                sounds.Remove(obj);
-            }
+            buffers.Remove(sound.buffer.Value);
         }
+        sounds.Remove(obj);
     }
 
     public static void fslFreeAllSounds()
     {
-        lock (deviceLock)
-        {
-            sounds.Clear();
-        }
+        sounds.Clear();
     }
 
+    // A sound without data (no buffer, or its buffer destroyed) ends at once.
     public static void fslSoundPlay(uint obj)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-
-            // A sound without data (no buffer, or its buffer destroyed) ends at once.
-            if (sound != null)
-            {
-                sound.playing = sound.stream || (sound.buffer.HasValue && buffers.ContainsKey(sound.buffer.Value));
-            }
-        }
+        SoundState sound = FindSound(obj);
+        sound.playing = sound.stream || (sound.buffer.HasValue && buffers.ContainsKey(sound.buffer.Value));
     }
 
     public static void fslSoundStop(uint obj)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.playing = false;
-            }
-        }
+        FindSound(obj).playing = false;
     }
 
     public static void fslSoundRewind(uint obj)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.playing = false;
-            }
-        }
+        FindSound(obj).playing = false;
     }
 
     public static void fslSoundStopAllSounds()
     {
-        lock (deviceLock)
+        foreach (SoundState sound in sounds.Values)
         {
-            foreach (SoundState sound in sounds.Values)
-            {
-                sound.playing = false;
-            }
+            sound.playing = false;
         }
     }
 
     public static bool fslSoundIsPlaying(uint obj)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            return sound != null && sound.playing;
-        }
+        return FindSound(obj).playing;
     }
 
     public static void fslSoundSetLooping(uint obj, bool loop_sound)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.looping = loop_sound;
-            }
-        }
+        FindSound(obj).looping = loop_sound;
     }
 
     public static bool fslSoundIsLooping(uint obj)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            return sound != null && sound.looping;
-        }
+        return FindSound(obj).looping;
     }
 
     public static void fslSoundSetGain(uint obj, float gain)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.gain = gain;
-            }
-        }
+        FindSound(obj).gain = gain;
     }
 
     public static float fslSoundGetGain(uint obj)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                return sound.gain;
-            }
-            return 0f;
-        }
+        return FindSound(obj).gain;
     }
 
     public static void fslSoundSetPitch(uint obj, float pitch)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.pitch = pitch;
-            }
-        }
+        FindSound(obj).pitch = pitch;
     }
 
     public static void fslSoundSetPosition(uint obj, float x, float y, float z)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.position = new float[] { x, y, z };
-            }
-        }
+        FindSound(obj).position = new float[] { x, y, z };
     }
 
     public static void fslSoundSetVelocity(uint obj, float x, float y, float z)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.velocity = new float[] { x, y, z };
-            }
-        }
+        FindSound(obj).velocity = new float[] { x, y, z };
     }
 
     public static void fslSoundSetReferenceDistance(uint obj, float dist)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.referenceDistance = dist;
-            }
-        }
+        FindSound(obj).referenceDistance = dist;
     }
 
     public static void fslSoundSetMaxDistance(uint obj, float dist)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.maxDistance = dist;
-            }
-        }
+        FindSound(obj).maxDistance = dist;
     }
 
     public static void fslSoundSetSourceRelative(uint obj, bool is_relative)
     {
-        lock (deviceLock)
-        {
-            SoundState sound = FindSound(obj);
-            if (sound != null)
-            {
-                sound.sourceRelative = is_relative;
-            }
-        }
+        FindSound(obj).sourceRelative = is_relative;
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for Managed DirectX (Microsoft.DirectX math): Matrix with D3DX conventions (row vectors, left-handed, M1 * M2 applies M1 first), the math handed on to SharpDX.Mathematics.
-using System;
 
 namespace Microsoft.DirectX
 {
@@ -34,9 +33,8 @@ namespace Microsoft.DirectX
 
         public static Matrix RotationAxis(Vector3 axisRotation, float angle)
         {
-            SharpDX.Vector3 axis = axisRotation.ToSharpDX();
-            axis.Normalize();
-            return new Matrix(SharpDX.Matrix.RotationAxis(axis, angle));
+            axisRotation.Normalize();
+            return new Matrix(SharpDX.Matrix.RotationAxis(axisRotation.ToSharpDX(), angle));
         }
 
         public static Matrix RotationQuaternion(Quaternion quat)

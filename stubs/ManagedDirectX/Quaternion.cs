@@ -1,5 +1,4 @@
 // Stand-in for Managed DirectX (Microsoft.DirectX math): Quaternion with D3DX conventions (q1 * q2 rotates by q1, then q2), the math handed on to SharpDX.Mathematics, whose product is the reverse.
-using System;
 
 namespace Microsoft.DirectX
 {
@@ -51,9 +50,8 @@ namespace Microsoft.DirectX
 
         public static Quaternion RotationAxis(Vector3 v, float angle)
         {
-            SharpDX.Vector3 axis = v.ToSharpDX();
-            axis.Normalize();
-            return new Quaternion(SharpDX.Quaternion.RotationAxis(axis, angle));
+            v.Normalize();
+            return new Quaternion(SharpDX.Quaternion.RotationAxis(v.ToSharpDX(), angle));
         }
 
         public static Quaternion Conjugate(Quaternion q)

@@ -1,5 +1,4 @@
 // Stand-in for Managed DirectX (Microsoft.DirectX math): Vector3 with D3DX conventions, the math handed on to SharpDX.Mathematics.
-using System;
 
 namespace Microsoft.DirectX
 {
@@ -45,11 +44,7 @@ namespace Microsoft.DirectX
 
         public void Normalize()
         {
-            SharpDX.Vector3 value = ToSharpDX();
-            value.Normalize();
-            X = value.X;
-            Y = value.Y;
-            Z = value.Z;
+            this = new Vector3(SharpDX.Vector3.Normalize(ToSharpDX()));
         }
 
         public float Length()

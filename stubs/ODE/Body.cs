@@ -1,5 +1,4 @@
 // Stand-in for ODE.NET (physics engine): a rigid body kept by a World and moved by World.QuickStep.
-using System;
 using Microsoft.DirectX;
 
 namespace ODE

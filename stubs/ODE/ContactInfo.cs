@@ -1,5 +1,4 @@
 // Stand-in for ODE.NET (physics engine): the contacts that Space.Collide finds and the contact joints that a collider makes from them.
-using System;
 using Microsoft.DirectX;
 
 namespace ODE.Joints

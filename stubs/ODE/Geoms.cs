@@ -1,5 +1,4 @@
 // Stand-in for ODE.NET (physics engine): collision shapes; a shape with a RigidBody takes that body's place and turn.
-using System;
 using Microsoft.DirectX;
 
 namespace ODE.Geoms

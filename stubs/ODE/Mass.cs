@@ -1,5 +1,4 @@
 // Stand-in for ODE.NET (physics engine): a body's mass; only the total takes part in the stand-in's sums.
-using System;
 
 namespace ODE
 {

@@ -1,5 +1,4 @@
 // Stand-in for ODE.NET (physics engine): a space of geoms that finds the touching pairs (by bounding spheres) and hands each to its collider.
-using System;
 using System.Collections.Generic;
 using Microsoft.DirectX;
 using ODE.Geoms;
@@ -14,13 +13,8 @@ namespace ODE
         private List<Geom> geoms = new List<Geom>();
         private CollisionDelegate collider;
 
-        public Space()
-        {
-        }
-
         public CollisionDelegate Collider
         {
-            get { return collider; }
             set { collider = value; }
         }
 

@@ -1,5 +1,4 @@
 // Stand-in for ODE.NET (physics engine): the world that keeps the bodies, solves the step's contacts and integrates the bodies.
-using System;
 using System.Collections.Generic;
 using Microsoft.DirectX;
 using ODE.Joints;
@@ -21,43 +20,33 @@ namespace ODE
         internal List<Body> bodies = new List<Body>();
         internal List<ContactJoint> contactJoints = new List<ContactJoint>();
 
-        public World()
-        {
-        }
-
         public Vector3 Gravity
         {
-            get { return gravity; }
             set { gravity = value; }
         }
 
         public bool AutoDisable
         {
-            get { return autoDisable; }
             set { autoDisable = value; }
         }
 
         public float AutoDisableLinearThreshold
         {
-            get { return autoDisableLinearThreshold; }
             set { autoDisableLinearThreshold = value; }
         }
 
         public float AutoDisableAngularThreshold
         {
-            get { return autoDisableAngularThreshold; }
             set { autoDisableAngularThreshold = value; }
         }
 
         public int AutoDisableSteps
         {
-            get { return autoDisableSteps; }
             set { autoDisableSteps = value; }
         }
 
         public float CFM
         {
-            get { return cfm; }
             set { cfm = value; }
         }
 

@@ -11,14 +11,11 @@ namespace OgreDotNet
             IM_SPLINE = 1
         }
 
-        private string name;
         private float length;
-        private InterpolationMode interpolationMode;
         private List<NodeAnimationTrack> tracks = new List<NodeAnimationTrack>();
 
-        internal Animation(string name, float length)
+        internal Animation(float length)
         {
-            this.name = name;
             this.length = length;
         }
 
@@ -27,10 +24,9 @@ namespace OgreDotNet
             get { return length; }
         }
 
-        // Kept, but the stand-in moves between key frames in straight lines whatever the mode.
+        // The stand-in moves between key frames in straight lines whatever the mode.
         public void SetInterpolationMode(InterpolationMode interpolationMode)
         {
-            this.interpolationMode = interpolationMode;
         }
 
         public NodeAnimationTrack CreateNodeTrack(ushort handle, Node node)

@@ -178,11 +178,6 @@ namespace Math3D
             return new Quaternion(w / norm, -x / norm, -y / norm, -z / norm);
         }
 
-        internal Vector3 XAxis()
-        {
-            return this * Vector3.UnitX;
-        }
-
         internal Vector3 YAxis()
         {
             return this * Vector3.UnitY;
@@ -201,6 +196,23 @@ namespace Math3D
             m[0, 1] = yAxis.x; m[1, 1] = yAxis.y; m[2, 1] = yAxis.z;
             m[0, 2] = zAxis.x; m[1, 2] = zAxis.y; m[2, 2] = zAxis.z;
             return FromRotationMatrix(m);
+        }
+
+        // As Ogre's setDirection: the orientation, turned from current, whose Z axis is zAxis (of unit length); with a
+        // fixed yaw axis that axis stays up (no roll), otherwise it is the shortest arc from current.
+        internal static Quaternion Facing(Vector3 zAxis, Quaternion current, bool yawFixed, Vector3 yawAxis)
+        {
+            Vector3 xAxis = yawAxis.Cross(zAxis);
+            if (yawFixed && xAxis.Length() > 1e-06f)
+            {
+                xAxis = xAxis.Normalised();
+                return FromAxes(xAxis, zAxis.Cross(xAxis).Normalised(), zAxis);
+            }
+            Vector3 currentZ = current.ZAxis();
+            Vector3 sum = currentZ + zAxis;
+            if (sum.Dot(sum) < 0.00005f)
+                return FromAngleAxis((float)System.Math.PI, current.YAxis()) * current;
+            return RotationTo(currentZ, zAxis) * current;
         }
 
         // Ken Shoemake's method, as Ogre's Quaternion::FromRotationMatrix.

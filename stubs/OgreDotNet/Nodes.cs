@@ -37,12 +37,6 @@ namespace OgreDotNet
             set { orientation = value; }
         }
 
-        internal Math3D.Vector3 ScaleFactor
-        {
-            get { return scale; }
-            set { scale = value; }
-        }
-
         public void SetPosition(Math3D.Vector3 position)
         {
             this.position = position;
@@ -203,9 +197,7 @@ namespace OgreDotNet
 
         public SceneNode CreateChildSceneNode()
         {
-            SceneNode child = creator.CreateSceneNode(null);
-            AddChild(child);
-            return child;
+            return CreateChildSceneNode((string)null);
         }
 
         public SceneNode CreateChildSceneNode(string name)
@@ -235,12 +227,6 @@ namespace OgreDotNet
             foreach (MovableObject movable in objects)
                 movable.parentNode = null;
             objects.Clear();
-        }
-
-        internal void DetachObject(MovableObject movable)
-        {
-            if (objects.Remove(movable))
-                movable.parentNode = null;
         }
 
         // Destroys the node: it leaves its parent, its children and objects are set loose and its name is free again.
@@ -327,28 +313,8 @@ namespace OgreDotNet
                 zAdjustVec = targetDir.Negated();
             else
                 zAdjustVec = Math3D.Quaternion.RotationTo(localDirection, Math3D.Vector3.UnitZ) * targetDir;
-            zAdjustVec = zAdjustVec.Normalised();
 
-            Math3D.Quaternion targetOrientation;
-            Math3D.Vector3 xVec = yawFixedAxis.Cross(zAdjustVec);
-            if (yawFixed && xVec.Length() > 1e-06f)
-            {
-                xVec = xVec.Normalised();
-                Math3D.Vector3 yVec = zAdjustVec.Cross(xVec).Normalised();
-                targetOrientation = Math3D.Quaternion.FromAxes(xVec, yVec, zAdjustVec);
-            }
-            else
-            {
-                Math3D.Quaternion current = DerivedOrientation;
-                Math3D.Vector3 zAxis = current.ZAxis();
-                Math3D.Vector3 sum = zAxis + zAdjustVec;
-                Math3D.Quaternion rotQuat;
-                if (sum.Dot(sum) < 0.00005f)
-                    rotQuat = Math3D.Quaternion.FromAngleAxis((float)System.Math.PI, current.YAxis());
-                else
-                    rotQuat = Math3D.Quaternion.RotationTo(zAxis, zAdjustVec);
-                targetOrientation = rotQuat * current;
-            }
+            Math3D.Quaternion targetOrientation = Math3D.Quaternion.Facing(zAdjustVec.Normalised(), DerivedOrientation, yawFixed, yawFixedAxis);
 
             if (parent != null)
                 Orientation = parent.DerivedOrientation.Inverse() * targetOrientation;
@@ -360,8 +326,6 @@ namespace OgreDotNet
     // Bones of the placeholder skeletons stand alone, so their "world" values are their own, in skeleton space.
     public class Bone : Node
     {
-        private bool manuallyControlled;
-
         internal Bone(string name)
             : base(name)
         {
@@ -372,9 +336,9 @@ namespace OgreDotNet
             get { return Math3D.Quaternion.Identity; }
         }
 
+        // Nothing but the game moves the placeholder bones, so every bone is as good as manually controlled.
         public void SetManuallyControlled(bool manuallyControlled)
         {
-            this.manuallyControlled = manuallyControlled;
         }
 
         public Math3D.Vector3 GetWorldPosition()

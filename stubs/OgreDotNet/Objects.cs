@@ -14,6 +14,15 @@ namespace OgreDotNet
         {
             this.name = name;
         }
+
+        internal void Detach()
+        {
+            if (parentNode != null)
+            {
+                parentNode.objects.Remove(this);
+                parentNode = null;
+            }
+        }
     }
 
     // Art is missing: every mesh is a blank placeholder with one sub-mesh, a unit bounding box and a skeleton
@@ -23,9 +32,6 @@ namespace OgreDotNet
         private Mesh mesh;
         private SkeletonInstance skeleton = new SkeletonInstance();
         private Dictionary<string, AnimationState> animationStates = new Dictionary<string, AnimationState>();
-        private string materialName;
-        private uint queryFlags = 0xFFFFFFFF;
-        private bool visible = true;
 
         internal Entity(string name, Mesh mesh)
             : base(name)
@@ -59,19 +65,18 @@ namespace OgreDotNet
             return new AxisAlignedBox(new Math3D.Vector3(-0.5f, -0.5f, -0.5f), new Math3D.Vector3(0.5f, 0.5f, 0.5f));
         }
 
+        // Query flags, visibility and material matter only to queries that hit entities and to the 3D picture: the
+        // placeholders have no shape to hit and nothing 3D is drawn.
         public void SetQueryFlags(uint flags)
         {
-            queryFlags = flags;
         }
 
         public void SetVisible(bool visible)
         {
-            this.visible = visible;
         }
 
         public void SetMaterialName(string name)
         {
-            materialName = name;
         }
     }
 
@@ -97,13 +102,11 @@ namespace OgreDotNet
 
     public class Mesh
     {
-        internal string name;
         private List<SubMesh> subMeshes = new List<SubMesh>();
 
         // The one sub-mesh's material is named after the mesh, without the ".mesh" ending.
         internal Mesh(string name)
         {
-            this.name = name;
             string materialName = name;
             if (materialName.EndsWith(".mesh"))
                 materialName = materialName.Substring(0, materialName.Length - 5);
@@ -146,26 +149,35 @@ namespace OgreDotNet
         }
     }
 
-    public class SubMeshIteratorWrap
+    // Goes through a list as it was when the iterator was made, as Ogre's iterator wrappers do.
+    public class IteratorWrap<T>
     {
-        private List<SubMesh> subMeshes;
+        private List<T> items;
         private int next;
 
-        internal SubMeshIteratorWrap(List<SubMesh> subMeshes)
+        internal IteratorWrap(List<T> items)
         {
-            this.subMeshes = new List<SubMesh>(subMeshes);
+            this.items = new List<T>(items);
         }
 
         public bool hasMoreElements()
         {
-            return next < subMeshes.Count;
+            return next < items.Count;
         }
 
-        public SubMesh getNext()
+        public T getNext()
         {
-            SubMesh subMesh = subMeshes[next];
+            T item = items[next];
             next++;
-            return subMesh;
+            return item;
+        }
+    }
+
+    public class SubMeshIteratorWrap : IteratorWrap<SubMesh>
+    {
+        internal SubMeshIteratorWrap(List<SubMesh> subMeshes)
+            : base(subMeshes)
+        {
         }
     }
 
@@ -195,7 +207,6 @@ namespace OgreDotNet
     {
         private Math3D.Vector3 position = Math3D.Vector3.Zero;
         private Math3D.Quaternion orientation = Math3D.Quaternion.Identity;
-        private Math3D.Vector3 yawFixedAxis = Math3D.Vector3.UnitY;
         private float nearClipDistance = 100f;
         private float farClipDistance = 100000f;
         private float aspectRatio = 1.33333f;
@@ -247,22 +258,10 @@ namespace OgreDotNet
                 Math3D.Vector3 vec = value - realPosition;
                 if (vec.Length() == 0)
                     return;
-                Math3D.Vector3 zAdjustVec = vec.Negated().Normalised();
-                Math3D.Vector3 xVec = yawFixedAxis.Cross(zAdjustVec);
-                Math3D.Quaternion target;
-                if (xVec.Length() > 1e-06f)
-                {
-                    xVec = xVec.Normalised();
-                    Math3D.Vector3 yVec = zAdjustVec.Cross(xVec).Normalised();
-                    target = Math3D.Quaternion.FromAxes(xVec, yVec, zAdjustVec);
-                }
-                else
-                {
-                    Math3D.Quaternion current = orientation;
-                    if (parentNode != null)
-                        current = parentNode.DerivedOrientation * orientation;
-                    target = Math3D.Quaternion.RotationTo(current.ZAxis(), zAdjustVec) * current;
-                }
+                Math3D.Quaternion current = orientation;
+                if (parentNode != null)
+                    current = parentNode.DerivedOrientation * orientation;
+                Math3D.Quaternion target = Math3D.Quaternion.Facing(vec.Negated().Normalised(), current, true, Math3D.Vector3.UnitY);
                 if (parentNode != null)
                     target = parentNode.DerivedOrientation.Inverse() * target;
                 orientation = target;
@@ -288,6 +287,7 @@ namespace OgreDotNet
         }
     }
 
+    // A light changes only the 3D picture, which the stand-in does not draw: only its name counts.
     public class Light : MovableObject
     {
         public enum LightTypes
@@ -296,12 +296,6 @@ namespace OgreDotNet
             LT_DIRECTIONAL
         }
 
-        private LightTypes lightType = LightTypes.LT_POINT;
-        private Color diffuseColour = Color.White;
-        private Color specularColour = Color.Black;
-        private Math3D.Vector3 position = Math3D.Vector3.Zero;
-        private Math3D.Vector3 direction = Math3D.Vector3.UnitZ;
-
         internal Light(string name)
             : base(name)
         {
@@ -309,40 +303,33 @@ namespace OgreDotNet
 
         public void SetLightType(LightTypes lightType)
         {
-            this.lightType = lightType;
         }
 
         public void SetDiffuseColour(Color colour)
         {
-            diffuseColour = colour;
         }
 
         public void SetSpecularColour(Color colour)
         {
-            specularColour = colour;
         }
 
         public void SetPosition(float x, float y, float z)
         {
-            position = new Math3D.Vector3(x, y, z);
         }
 
         public void SetDirection(float x, float y, float z)
         {
-            direction = new Math3D.Vector3(x, y, z);
         }
     }
 
     // Particle systems keep their emitters but emit no particles (there is no art to show them).
     public class ParticleSystem : MovableObject
     {
-        private string templateName;
         private List<ParticleEmitter> emitters = new List<ParticleEmitter>();
 
-        internal ParticleSystem(string name, string templateName)
+        internal ParticleSystem(string name)
             : base(name)
         {
-            this.templateName = templateName;
             emitters.Add(new ParticleEmitter());
         }
 

@@ -13,7 +13,7 @@ namespace OgreDotNet
 
     public class OverlayManager
     {
-        private static OverlayManager instance;
+        private static OverlayManager instance = new OverlayManager();
         private List<Overlay> overlays = new List<Overlay>();
         private Dictionary<string, OverlayElement> elements = new Dictionary<string, OverlayElement>();
 
@@ -23,12 +23,7 @@ namespace OgreDotNet
 
         public static OverlayManager Instance
         {
-            get
-            {
-                if (instance == null)
-                    instance = new OverlayManager();
-                return instance;
-            }
+            get { return instance; }
         }
 
         internal static void Reset()
@@ -109,7 +104,6 @@ namespace OgreDotNet
         private ushort zOrder;
         private bool visible;
         private List<OverlayContainer> elements2D = new List<OverlayContainer>();
-        private List<SceneNode> nodes3D = new List<SceneNode>();
 
         internal Overlay(OverlayManager manager, string name)
         {
@@ -147,15 +141,13 @@ namespace OgreDotNet
             elements2D.Add(container);
         }
 
-        // 3D nodes are kept but not drawn: the stand-in draws nothing 3D.
+        // 3D nodes are not drawn: the stand-in draws nothing 3D.
         public void add3D(SceneNode node)
         {
-            nodes3D.Add(node);
         }
 
         public void remove3D(SceneNode node)
         {
-            nodes3D.Remove(node);
         }
 
         // Destroys the overlay: it is no longer drawn and its name is free again.
@@ -435,26 +427,11 @@ namespace OgreDotNet
         }
     }
 
-    public class ChildContainerIteratorWrap
+    public class ChildContainerIteratorWrap : IteratorWrap<OverlayContainer>
     {
-        private List<OverlayContainer> containers;
-        private int next;
-
         internal ChildContainerIteratorWrap(List<OverlayContainer> containers)
+            : base(containers)
         {
-            this.containers = containers;
-        }
-
-        public bool hasMoreElements()
-        {
-            return next < containers.Count;
-        }
-
-        public OverlayContainer getNext()
-        {
-            OverlayContainer container = containers[next];
-            next++;
-            return container;
         }
     }
 }

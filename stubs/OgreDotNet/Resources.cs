@@ -47,7 +47,7 @@ namespace OgreDotNet
     // Materials are made on first use, each with one technique, one pass and one texture unit.
     public class MaterialManager
     {
-        private static MaterialManager instance;
+        private static MaterialManager instance = new MaterialManager();
         private Dictionary<string, Material> materials = new Dictionary<string, Material>();
 
         internal MaterialManager()
@@ -56,12 +56,7 @@ namespace OgreDotNet
 
         public static MaterialManager Instance
         {
-            get
-            {
-                if (instance == null)
-                    instance = new MaterialManager();
-                return instance;
-            }
+            get { return instance; }
         }
 
         public static MaterialManager GetSingleton()
@@ -202,7 +197,7 @@ namespace OgreDotNet
 
     public class MeshManager
     {
-        private static MeshManager instance;
+        private static MeshManager instance = new MeshManager();
         private Dictionary<string, Mesh> meshes = new Dictionary<string, Mesh>();
 
         internal MeshManager()
@@ -211,12 +206,7 @@ namespace OgreDotNet
 
         public static MeshManager Instance
         {
-            get
-            {
-                if (instance == null)
-                    instance = new MeshManager();
-                return instance;
-            }
+            get { return instance; }
         }
 
         internal static void Reset()
@@ -253,8 +243,7 @@ namespace OgreDotNet
 
     public class TextureManager
     {
-        private static TextureManager instance;
-        private int defaultNumMipmaps = 0;
+        private static TextureManager instance = new TextureManager();
 
         internal TextureManager()
         {
@@ -262,22 +251,12 @@ namespace OgreDotNet
 
         public static TextureManager Instance
         {
-            get
-            {
-                if (instance == null)
-                    instance = new TextureManager();
-                return instance;
-            }
+            get { return instance; }
         }
 
-        internal static void Reset()
-        {
-            instance = new TextureManager();
-        }
-
+        // No textures are loaded: mipmap settings and unloading change nothing.
         public void SetDefaultNumMipmaps(int num)
         {
-            defaultNumMipmaps = num;
         }
 
         public void unloadUnreferencedResources()
@@ -290,28 +269,17 @@ namespace OgreDotNet
     {
         public const string DEFAULT_RESOURCE_GROUP_NAME = "General";
 
-        private class ResourceGroup
-        {
-            public List<string> locations = new List<string>();
-            public bool initialised;
-        }
-
-        private static ResourceGroupManager instance;
-        private Dictionary<string, ResourceGroup> groups = new Dictionary<string, ResourceGroup>();
+        private static ResourceGroupManager instance = new ResourceGroupManager();
+        private Dictionary<string, List<string>> groups = new Dictionary<string, List<string>>();
 
         internal ResourceGroupManager()
         {
-            groups.Add(DEFAULT_RESOURCE_GROUP_NAME, new ResourceGroup());
+            groups.Add(DEFAULT_RESOURCE_GROUP_NAME, new List<string>());
         }
 
         public static ResourceGroupManager Instance
         {
-            get
-            {
-                if (instance == null)
-                    instance = new ResourceGroupManager();
-                return instance;
-            }
+            get { return instance; }
         }
 
         public static ResourceGroupManager getSingleton()
@@ -324,24 +292,22 @@ namespace OgreDotNet
             instance = new ResourceGroupManager();
         }
 
-        private ResourceGroup GetGroup(string name)
+        private void CheckGroup(string name)
         {
-            ResourceGroup group;
-            if (!groups.TryGetValue(name, out group))
+            if (!groups.ContainsKey(name))
                 throw new ArgumentException("Cannot find a resource group named '" + name + "'.", "name");
-            return group;
         }
 
         public void createResourceGroup(string name)
         {
             if (groups.ContainsKey(name))
                 throw new ArgumentException("A resource group named '" + name + "' already exists.", "name");
-            groups.Add(name, new ResourceGroup());
+            groups.Add(name, new List<string>());
         }
 
         public void destroyResourceGroup(string name)
         {
-            GetGroup(name);
+            CheckGroup(name);
             groups.Remove(name);
         }
 
@@ -353,24 +319,23 @@ namespace OgreDotNet
         // A location added to a group not made yet makes the group, as Ogre does.
         internal void addResourceLocation(string name, string locType, string groupName)
         {
-            ResourceGroup group;
-            if (!groups.TryGetValue(groupName, out group))
+            List<string> locations;
+            if (!groups.TryGetValue(groupName, out locations))
             {
-                group = new ResourceGroup();
-                groups.Add(groupName, group);
+                locations = new List<string>();
+                groups.Add(groupName, locations);
             }
-            group.locations.Add(locType + ":" + name);
+            locations.Add(locType + ":" + name);
         }
 
+        // There are no resources to load: initialising only needs the group to be there.
         public void initialiseResourceGroup(string name)
         {
-            GetGroup(name).initialised = true;
+            CheckGroup(name);
         }
 
         public void initialiseAllResourceGroups()
         {
-            foreach (ResourceGroup group in groups.Values)
-                group.initialised = true;
         }
     }
 }

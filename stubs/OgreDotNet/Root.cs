@@ -26,7 +26,6 @@ namespace OgreDotNet
             OverlayManager.Reset();
             MaterialManager.Reset();
             MeshManager.Reset();
-            TextureManager.Reset();
             ResourceGroupManager.Reset();
             renderers.Add(new RenderSystem("Direct3D9 Rendering Subsystem"));
         }
@@ -221,8 +220,7 @@ namespace OgreDotNet
     // The options in key order, as in Ogre's map.
     public class ConfigOptionMap
     {
-        private List<string> keys = new List<string>();
-        private List<ConfigOption> values = new List<ConfigOption>();
+        private SortedList<string, ConfigOption> options = new SortedList<string, ConfigOption>(StringComparer.Ordinal);
 
         internal ConfigOptionMap()
         {
@@ -230,31 +228,29 @@ namespace OgreDotNet
 
         internal void Add(string key, string currentValue, string[] possibleValues)
         {
-            keys.Add(key);
-            values.Add(new ConfigOption(currentValue, possibleValues));
+            options.Add(key, new ConfigOption(currentValue, possibleValues));
         }
 
         internal ConfigOption Find(string key)
         {
-            int index = keys.IndexOf(key);
-            if (index < 0)
-                return null;
-            return values[index];
+            ConfigOption option;
+            options.TryGetValue(key, out option);
+            return option;
         }
 
         public uint size()
         {
-            return (uint)keys.Count;
+            return (uint)options.Count;
         }
 
         public string getitemKey(int index)
         {
-            return keys[index];
+            return options.Keys[index];
         }
 
         public ConfigOption getitemValue(int index)
         {
-            return values[index];
+            return options.Values[index];
         }
     }
 

@@ -38,7 +38,7 @@ namespace OgreDotNet
         private Dictionary<string, Animation> animations = new Dictionary<string, Animation>();
         private Dictionary<string, AnimationState> animationStates = new Dictionary<string, AnimationState>();
         private List<SceneNode> autoTrackingNodes = new List<SceneNode>();
-        private string worldGeometry;
+        internal bool hasWorldGeometry;
         private int nextNodeNumber = 1;
         internal Viewport currentViewport;
 
@@ -48,10 +48,21 @@ namespace OgreDotNet
             rootSceneNode = new SceneNode(this, name + "/Root");
         }
 
-        private static void CheckUnique(IDictionary names, string name, string kind)
+        // Names are unique for each kind of object.
+        private static T Register<T>(Dictionary<string, T> registry, string name, T item, string kind)
         {
-            if (names.Contains(name))
+            if (registry.ContainsKey(name))
                 throw new ArgumentException("A " + kind + " with the name '" + name + "' already exists.", "name");
+            registry.Add(name, item);
+            return item;
+        }
+
+        // Frees the name, unless another object has taken it since.
+        private static void Unregister<T>(Dictionary<string, T> registry, string name, T item) where T : class
+        {
+            T registered;
+            if (registry.TryGetValue(name, out registered) && registered == item)
+                registry.Remove(name);
         }
 
         public SceneNode GetRootSceneNode()
@@ -75,17 +86,12 @@ namespace OgreDotNet
         {
             if (nodeName == null)
                 nodeName = NextNodeName();
-            CheckUnique(sceneNodes, nodeName, "scene node");
-            SceneNode node = new SceneNode(this, nodeName);
-            sceneNodes.Add(nodeName, node);
-            return node;
+            return Register(sceneNodes, nodeName, new SceneNode(this, nodeName), "scene node");
         }
 
         internal void DestroySceneNode(SceneNode node)
         {
-            SceneNode registered;
-            if (sceneNodes.TryGetValue(node.name, out registered) && registered == node)
-                sceneNodes.Remove(node.name);
+            Unregister(sceneNodes, node.name, node);
             if (node.parent != null)
                 node.parent.RemoveChild(node);
             foreach (Node child in new List<Node>(node.children))
@@ -108,68 +114,45 @@ namespace OgreDotNet
 
         public Camera CreateCamera(string name)
         {
-            CheckUnique(cameras, name, "camera");
-            Camera camera = new Camera(name, this);
-            cameras.Add(name, camera);
-            return camera;
+            return Register(cameras, name, new Camera(name, this), "camera");
         }
 
         public Entity CreateEntity(string name, string meshName)
         {
-            CheckUnique(entities, name, "entity");
-            Entity entity = new Entity(name, MeshManager.Instance.GetMesh(meshName));
-            entities.Add(name, entity);
-            return entity;
+            return Register(entities, name, new Entity(name, MeshManager.Instance.GetMesh(meshName)), "entity");
         }
 
         public void DestroyEntity(Entity entity)
         {
-            Entity registered;
-            if (entities.TryGetValue(entity.name, out registered) && registered == entity)
-                entities.Remove(entity.name);
-            if (entity.parentNode != null)
-                entity.parentNode.DetachObject(entity);
+            Unregister(entities, entity.name, entity);
+            entity.Detach();
         }
 
         public Light CreateLight(string name)
         {
-            CheckUnique(lights, name, "light");
-            Light light = new Light(name);
-            lights.Add(name, light);
-            return light;
+            return Register(lights, name, new Light(name), "light");
         }
 
+        // The template's particles are art: the system keeps one emitter whatever the template.
         public ParticleSystem CreateParticleSystem(string name, string templateName)
         {
-            CheckUnique(particleSystems, name, "particle system");
-            ParticleSystem particleSystem = new ParticleSystem(name, templateName);
-            particleSystems.Add(name, particleSystem);
-            return particleSystem;
+            return Register(particleSystems, name, new ParticleSystem(name), "particle system");
         }
 
         public void DestroyParticleSystem(ParticleSystem particleSystem)
         {
-            ParticleSystem registered;
-            if (particleSystems.TryGetValue(particleSystem.name, out registered) && registered == particleSystem)
-                particleSystems.Remove(particleSystem.name);
-            if (particleSystem.parentNode != null)
-                particleSystem.parentNode.DetachObject(particleSystem);
+            Unregister(particleSystems, particleSystem.name, particleSystem);
+            particleSystem.Detach();
         }
 
         public StaticGeometry CreateStaticGeometry(string name)
         {
-            CheckUnique(staticGeometries, name, "static geometry");
-            StaticGeometry staticGeometry = new StaticGeometry(name);
-            staticGeometries.Add(name, staticGeometry);
-            return staticGeometry;
+            return Register(staticGeometries, name, new StaticGeometry(), "static geometry");
         }
 
         public Animation CreateAnimation(string name, float length)
         {
-            CheckUnique(animations, name, "animation");
-            Animation animation = new Animation(name, length);
-            animations.Add(name, animation);
-            return animation;
+            return Register(animations, name, new Animation(length), "animation");
         }
 
         public AnimationState CreateAnimationState(string animationName)
@@ -177,10 +160,7 @@ namespace OgreDotNet
             Animation animation;
             if (!animations.TryGetValue(animationName, out animation))
                 throw new ArgumentException("There is no animation named '" + animationName + "'.", "animationName");
-            CheckUnique(animationStates, animationName, "animation state");
-            AnimationState state = new AnimationState(animationName, animation.Length);
-            animationStates.Add(animationName, state);
-            return state;
+            return Register(animationStates, animationName, new AnimationState(animationName, animation.Length), "animation state");
         }
 
         // Destroys everything in the scene but the cameras, which are only set loose from their nodes.
@@ -195,10 +175,8 @@ namespace OgreDotNet
             autoTrackingNodes.Clear();
             foreach (SceneNode node in new List<SceneNode>(sceneNodes.Values))
                 DestroySceneNode(node);
-            foreach (Node child in new List<Node>(rootSceneNode.children))
-                rootSceneNode.RemoveChild(child);
             rootSceneNode.DetachAllObjects();
-            worldGeometry = null;
+            hasWorldGeometry = false;
         }
 
         // Lighting, shadows, fog and sky change only the 3D picture, which the stand-in does not draw.
@@ -242,12 +220,7 @@ namespace OgreDotNet
         // Whatever the terrain configuration, the world geometry is flat ground at height 0.
         public void SetWorldGeometry(string fileName)
         {
-            worldGeometry = fileName;
-        }
-
-        internal bool HasWorldGeometry
-        {
-            get { return worldGeometry != null; }
+            hasWorldGeometry = true;
         }
 
         public RaySceneQuery CreateRayQuery(Ray ray)
@@ -272,42 +245,21 @@ namespace OgreDotNet
         }
     }
 
+    // Static geometry is only baked and drawn, and the stand-in draws nothing 3D.
     public class StaticGeometry
     {
-        private struct Placement
+        internal StaticGeometry()
         {
-            public string meshName;
-            public Math3D.Vector3 position;
-            public Math3D.Quaternion orientation;
-            public Math3D.Vector3 scale;
         }
 
-        private string name;
-        private List<Placement> placements = new List<Placement>();
-        private bool castShadows;
-
-        internal StaticGeometry(string name)
-        {
-            this.name = name;
-        }
-
-        // Keeps a copy of where the entity's mesh goes; the entity itself may be destroyed afterwards.
         public void addEntity(Entity entity, Math3D.Vector3 position, Math3D.Quaternion orientation, Math3D.Vector3 scale)
         {
-            Placement placement = new Placement();
-            placement.meshName = entity.Mesh.Get().name;
-            placement.position = position;
-            placement.orientation = orientation;
-            placement.scale = scale;
-            placements.Add(placement);
         }
 
         public void setCastShadows(bool castShadows)
         {
-            this.castShadows = castShadows;
         }
 
-        // Nothing to bake: the stand-in draws nothing 3D.
         public void build()
         {
         }
@@ -329,24 +281,8 @@ namespace OgreDotNet
 
     public class Plane
     {
-        private OgreVector3 normal = new OgreVector3(0, 0, 0);
-        private float d;
-
-        public Plane()
-        {
-        }
-
-        public OgreVector3 Normal
-        {
-            get { return normal; }
-            set { normal = value; }
-        }
-
-        public float D
-        {
-            get { return d; }
-            set { d = value; }
-        }
+        public OgreVector3 Normal = new OgreVector3(0, 0, 0);
+        public float D;
     }
 
     public class Ray
@@ -380,7 +316,6 @@ namespace OgreDotNet
         }
 
         internal SceneManager creator;
-        internal uint queryMask = 0xFFFFFFFF;
         internal uint queryTypeMask = 0xFFFFFFFF;
         internal WorldFragmentType worldFragmentType = WorldFragmentType.WFT_NONE;
 
@@ -389,9 +324,9 @@ namespace OgreDotNet
             this.creator = creator;
         }
 
+        // The mask picks the movable objects a query may hit; the placeholder entities have no shape to hit.
         public void setQueryMask(uint mask)
         {
-            queryMask = mask;
         }
 
         public void setQueryTypeMask(uint mask)
@@ -407,7 +342,7 @@ namespace OgreDotNet
 
     public class RaySceneQuery : SceneQuery
     {
-        private Ray ray = new Ray(Math3D.Vector3.Zero, Math3D.Vector3.NegativeUnitZ);
+        private Ray ray;
 
         internal RaySceneQuery(SceneManager creator)
             : base(creator)
@@ -425,7 +360,7 @@ namespace OgreDotNet
         public RaySceneQueryResult execute()
         {
             List<RaySceneQueryResultEntry> entries = new List<RaySceneQueryResultEntry>();
-            if (creator.HasWorldGeometry && (queryTypeMask & SceneManager.WORLD_GEOMETRY_TYPE_MASK) != 0 &&
+            if (creator.hasWorldGeometry && (queryTypeMask & SceneManager.WORLD_GEOMETRY_TYPE_MASK) != 0 &&
                 worldFragmentType == WorldFragmentType.WFT_SINGLE_INTERSECTION && ray.direction.y != 0)
             {
                 float t = -ray.origin.y / ray.direction.y;

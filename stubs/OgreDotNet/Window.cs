@@ -1,6 +1,5 @@
 // Stand-in for OgreDotNet (renderer): the render window, a WinForms form that shows the visible overlays (nothing 3D), and its viewports.
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
@@ -14,7 +13,7 @@ namespace OgreDotNet
     {
         internal int width;
         internal int height;
-        private List<Viewport> viewports = new List<Viewport>();
+        private Viewport viewport;
         private bool closed;
         private Bitmap picture;
 
@@ -30,12 +29,11 @@ namespace OgreDotNet
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.Opaque, true);
         }
 
+        // The window has one viewport, covering it whole.
         public Viewport AddViewport(Camera camera)
         {
-            Viewport viewport = new Viewport(this, camera);
-            viewports.Add(viewport);
-            if (camera.creator != null)
-                camera.creator.currentViewport = viewport;
+            viewport = new Viewport(this);
+            camera.creator.currentViewport = viewport;
             return viewport;
         }
 
@@ -107,13 +105,10 @@ namespace OgreDotNet
             }
         }
 
-        // The first viewport's background, then the visible overlays in Z order.
+        // The viewport's background, then the visible overlays in Z order.
         private void DrawPicture(Graphics graphics)
         {
-            Color background = Color.Black;
-            if (viewports.Count > 0)
-                background = viewports[0].BackgroundColor;
-            graphics.Clear(background);
+            graphics.Clear(viewport != null ? viewport.BackgroundColor : Color.Black);
             OverlayManager.Instance.Draw(graphics, width, height);
         }
 
@@ -152,14 +147,12 @@ namespace OgreDotNet
     public class Viewport
     {
         private RenderWindow target;
-        private Camera camera;
         private Color backgroundColour = Color.Black;
         private string materialScheme = "Default";
 
-        internal Viewport(RenderWindow target, Camera camera)
+        internal Viewport(RenderWindow target)
         {
             this.target = target;
-            this.camera = camera;
         }
 
         public Color BackgroundColor

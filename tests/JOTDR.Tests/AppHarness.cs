@@ -15,7 +15,7 @@ namespace JOTDR.Tests
     // data (which the test may change before Start), with the launch dialog answered from a WinForms timer.
     internal sealed class AppHarness : IDisposable
     {
-        private const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+        internal const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         private string oldDirectory;
         private System.Windows.Forms.Timer timer;
         public readonly string Folder;
@@ -34,7 +34,7 @@ namespace JOTDR.Tests
             Environment.CurrentDirectory = Folder;
         }
 
-        private static void CopyFolder(string from, string to)
+        public static void CopyFolder(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string file in Directory.GetFiles(from))
@@ -91,8 +91,7 @@ namespace JOTDR.Tests
         public void StartInMainMenu()
         {
             Start();
-            Key(KeyCode.KC_ESCAPE, (char)27);
-            RunFrames(60, 0.1f);
+            SkipTitle();
         }
 
         public GUI2 Gui
@@ -115,7 +114,7 @@ namespace JOTDR.Tests
         public void SkipTitle()
         {
             Key(KeyCode.KC_ESCAPE, (char)27);
-            RunFrames(50, 0.1f);
+            RunFrames(60, 0.1f);
         }
 
         public void Key(KeyCode keyCode, char keyChar)
@@ -147,6 +146,13 @@ namespace JOTDR.Tests
             ClickAt(x, y);
         }
 
+        // Clicks a part (a private Button field, e.g. "upButton") of a GUI item the given number of times.
+        public void ClickPart(object item, string part, int times)
+        {
+            for (int i = 0; i < times; i++)
+                Click(Field<Button>(item, part));
+        }
+
         // The n-th visible line of a GUI list.
         public static Button ListLine(RaltaRio.GUI.List list, int line)
         {
@@ -176,15 +182,31 @@ namespace JOTDR.Tests
         }
 
         // A private field of owner, declared in its class or a base class.
-        public static T Field<T>(object owner, string name)
+        private static FieldInfo FindField(object owner, string name)
         {
             for (Type type = owner.GetType(); type != null; type = type.BaseType)
             {
                 FieldInfo field = type.GetField(name, AnyInstance | BindingFlags.DeclaredOnly);
                 if (field != null)
-                    return (T)field.GetValue(owner);
+                    return field;
             }
             throw new MissingFieldException(owner.GetType().Name, name);
+        }
+
+        public static T Field<T>(object owner, string name)
+        {
+            return (T)FindField(owner, name).GetValue(owner);
+        }
+
+        public static void SetField(object owner, string name, object value)
+        {
+            FindField(owner, name).SetValue(owner, value);
+        }
+
+        // Writes UserSettings.xml with these elements inside its root.
+        public void WriteUserSettings(string inner)
+        {
+            File.WriteAllText(PathOf("UserSettings.xml"), "<settings>" + inner + "</settings>");
         }
 
         // The text of the first element of that name in the saved UserSettings.xml, null when there is none.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using System.Reflection;
 using OgreDotNet;
 using RaltaRio.CustomExceptions;
 using RaltaRio.GUI;
@@ -13,16 +12,22 @@ namespace JOTDR.Tests
 {
     // The GUI library as the game drives it: a GUISystem on the renderer's overlay manager, told the mouse's
     // movement in screen fractions and its buttons, as Application forwards them.
-    public class GUITests
+    public class GUITests : IDisposable
     {
+        private AppHarness folder = new AppHarness();
         private GUISystem guiSystem;
 
         public GUITests()
         {
-            TestFolder.UseOutputFolder();
             new Root("plugins.cfg", "ogre.cfg", "ogre.log");
             guiSystem = new GUISystem(OverlayManager.Instance, null, 2000, 0.75f);
             guiSystem.ShowMouse();
+        }
+
+        // The working folder (with the data: GUI/MainFont.fontdef) back as it was.
+        public void Dispose()
+        {
+            folder.Dispose();
         }
 
         // A shown overlay with a full-screen container, as GUI2 makes each menu.
@@ -43,11 +48,6 @@ namespace JOTDR.Tests
             guiSystem.NotifyMouseMove(x - guiSystem.mouseX, y - guiSystem.mouseY);
             guiSystem.NotifyMouseButtonDown(MouseButton.Left);
             guiSystem.NotifyMouseButtonUp(MouseButton.Left);
-        }
-
-        private static T PrivateField<T>(object owner, Type declaringType, string name)
-        {
-            return (T)declaringType.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         [Fact]
@@ -161,7 +161,7 @@ namespace JOTDR.Tests
             string[] names = { "progressLeft", "progressBlend", "progressRight" };
             for (int i = 0; i < 3; i++)
             {
-                OverlayElement section = PrivateField<OverlayElement>(bar, typeof(ProgressBar), names[i]);
+                OverlayElement section = AppHarness.Field<OverlayElement>(bar, names[i]);
                 sections[i] = "-";
                 if (section.isVisible())
                     sections[i] = Metric(section, "left") + "/" + Metric(section, "width");
@@ -171,7 +171,7 @@ namespace JOTDR.Tests
 
         private static string Metric(OverlayElement element, string name)
         {
-            float value = PrivateField<float>(element, typeof(OverlayElement), name);
+            float value = AppHarness.Field<float>(element, name);
             return Math.Abs(value) < 0.0001f ? "0" : value.ToString("0.###", CultureInfo.InvariantCulture);
         }
 
@@ -198,7 +198,7 @@ namespace JOTDR.Tests
             // 0.158 of the screen's width between the margins: ten glyphs (or spaces) of 0.04 * 0.5 * 0.75.
             Button label = new Button(screen.overlay, screen, 0.1f, 0.1f, 0.178f, 0.3f, null, "MainFont", Color.White, 0.04f, null, "the quick brown fox~jumps", 0.01f, 0.01f, true);
 
-            Assert.Equal("the quick\nbrown fox\njumps", PrivateField<OverlayElement>(label, typeof(Button), "textArea").GetCaption());
+            Assert.Equal("the quick\nbrown fox\njumps", AppHarness.Field<OverlayElement>(label, "textArea").GetCaption());
             Assert.Throws<CharacterNotFoundException>(() => label.Text = "caf\u00e9");
         }
 

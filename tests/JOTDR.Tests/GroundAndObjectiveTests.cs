@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Xml;
 using Microsoft.DirectX;
 using RaltaRio.JOTDR;
@@ -37,24 +36,10 @@ namespace JOTDR.Tests
             }
         }
 
-        private static T Field<T>(object owner, string name)
-        {
-            return AppHarness.Field<T>(owner, name);
-        }
-
-        private List<T> All<T>() where T : GameObject
-        {
-            List<T> found = new List<T>();
-            foreach (GameObject gameObject in h.Objects("gameObjects"))
-                if (gameObject is T)
-                    found.Add((T)gameObject);
-            return found;
-        }
-
         private Soldier Soldiers(float x, float z, ObjectSide side)
         {
             h.Level.CreateSoldiers(x, z, 2, 2, 1, 1, "soldier" + x + "_" + z + "_", side, 0, 10, "soldier", null);
-            List<Soldier> soldiers = All<Soldier>();
+            List<Soldier> soldiers = h.All<Soldier>();
             return soldiers[soldiers.Count - 1];
         }
 
@@ -72,8 +57,8 @@ namespace JOTDR.Tests
             h.Play();
             // The near enemy thinks first and leads the fight; at 0.6 the leader lands the last blow on Normal, and on
             // Easy only when on the player's side.
-            Soldier.currentMoveGroup = Field<int>(near, "thisSoldierGroup") - 1;
-            for (int i = 0; i < 600 && Field<float>(ours, "hitPoints") > 0 && Field<float>(near, "hitPoints") > 0; i++)
+            Soldier.currentMoveGroup = AppHarness.Field<int>(near, "thisSoldierGroup") - 1;
+            for (int i = 0; i < 600 && AppHarness.Field<float>(ours, "hitPoints") > 0 && AppHarness.Field<float>(near, "hitPoints") > 0; i++)
             {
                 h.Frames(1, 0.1f);
                 if (i == 100)
@@ -84,10 +69,10 @@ namespace JOTDR.Tests
                 }
             }
             Soldier loser = oursWins ? near : ours;
-            Assert.Equal(0f, Field<float>(loser, "hitPoints"));
-            Assert.Equal(10f, Field<float>(oursWins ? ours : near, "hitPoints"));
+            Assert.Equal(0f, AppHarness.Field<float>(loser, "hitPoints"));
+            Assert.Equal(10f, AppHarness.Field<float>(oursWins ? ours : near, "hitPoints"));
             h.Frames(30, 0.1f);
-            Assert.DoesNotContain(loser, All<Soldier>());
+            Assert.DoesNotContain(loser, h.All<Soldier>());
         }
 
         [Fact]
@@ -101,12 +86,12 @@ namespace JOTDR.Tests
             h.Play();
             h.Frames(220, 0.1f);
             Assert.Equal(SoldierState.FightingTargetNoController, ours.State);
-            Assert.Equal(10f, Field<float>(catapult, "hitPoints"));
+            Assert.Equal(10f, AppHarness.Field<float>(catapult, "hitPoints"));
             h.Frames(100, 0.1f);
             Assert.False(catapult.IsTarget);
             Assert.Equal(SoldierState.NoTarget, ours.State);
             h.Frames(40, 0.1f);
-            Assert.DoesNotContain(catapult, All<Catapult>());
+            Assert.DoesNotContain(catapult, h.All<Catapult>());
         }
 
         [Fact]
@@ -121,17 +106,16 @@ namespace JOTDR.Tests
             h.WallSection(5000, 0, 4400, 0);
             Catapult catapult = h.Add(new Catapult(h.Scene, h.World, h.Space, h.Level, "catapult1", new Vector3(5000, 0, 5000),
                 ObjectSide.AgainstPlayer, 0, 50, 45, 138.4f, "red"));
-            WallBlock target = Field<WallBlock>(catapult, "target");
+            WallBlock target = AppHarness.Field<WallBlock>(catapult, "target");
             Assert.Equal(new Vector3(5000, 12, 4400), target.InitialPosition);
-            Vector3 facing = Vector3.TransformCoordinate(new Vector3(0, 0, -1), catapult.PhysicsBody.Rotation);
-            Assert.InRange(facing.Z, -1.0001f, -0.999f);
+            Assert.InRange(LevelHarness.Forward(catapult).Z, -1.0001f, -0.999f);
 
             h.Play();
-            List<Boulder> boulders = All<Boulder>();
+            List<Boulder> boulders = h.All<Boulder>();
             for (int i = 0; i < 300 && boulders.Count == 0; i++)
             {
                 h.Frames(1, 0.1f);
-                boulders = All<Boulder>();
+                boulders = h.All<Boulder>();
             }
             Boulder boulder = Assert.Single(boulders);
             Vector3 velocity = boulder.PhysicsBody.Velocity;
@@ -139,7 +123,7 @@ namespace JOTDR.Tests
             h.Frames(20, 0.1f);
             Assert.InRange((boulder.PhysicsBody.Velocity.Y - velocity.Y) / 2, -32.7f, -31.7f);
             Assert.Equal(velocity.Z, boulder.PhysicsBody.Velocity.Z, 2);
-            for (int i = 0; i < 100 && !Field<bool>(boulder, "finished"); i++)
+            for (int i = 0; i < 100 && !AppHarness.Field<bool>(boulder, "finished"); i++)
                 h.Frames(1, 0.1f);
             Assert.InRange(boulder.PhysicsBody.Position.Z, 4390, 4420);
             Assert.InRange(boulder.PhysicsBody.Position.Y, 6, 50);
@@ -171,23 +155,15 @@ namespace JOTDR.Tests
             Assert.Equal(MessageType.EndLevelSuccess, h.Get<MessageType>("displayingMessage"));
         }
 
-        private void SetApp(string field, object value)
-        {
-            typeof(RaltaRio.JOTDR.Application).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(h.App, value);
-        }
-
         // The chapter being played is the first of the story Main (which the data has).
         private PlayerDragon PlayChapterOne(int chapterReached, string endingText)
         {
-            SetApp("currentStoryID", "Main");
-            SetApp("currentChapter", 1);
+            AppHarness.SetField(h.App, "currentStoryID", "Main");
+            AppHarness.SetField(h.App, "currentChapter", 1);
             foreach (UserStorySetting setting in h.App.userSettings.storySettings)
                 setting.chapter = chapterReached;
             h.Set("endingStoryText", endingText);
-            PlayerDragon player = h.Add(new PlayerDragon(h.App.gui, h.Scene, h.World, h.Space, h.Level, h.App.mCamera,
-                new Vector3(5000, 1000, 5000), 0, 100, "hero", true));
-            h.Set("playerDragon", player);
-            return player;
+            return h.Player(new Vector3(5000, 1000, 5000), 0, 100, "hero");
         }
 
         [Theory]
@@ -238,7 +214,7 @@ namespace JOTDR.Tests
                     h.Level.CreateSoldiers(2000, 2000, 20, 2, 2, 1, "soldier1_", ObjectSide.WithPlayer, 0, 10, "soldier", null);
                     h.Set("objectiveMustKeepSoldierPercentage", (float?)60f);
                     h.Set("objectiveMustKeepSoldierPercentageMessage", message);
-                    leaving = All<Soldier>()[0];
+                    leaving = h.All<Soldier>()[0];
                     break;
                 case "hitPoints":
                     message = "Your dragon has lost all its health.";
@@ -257,9 +233,9 @@ namespace JOTDR.Tests
             Assert.True(h.App.gui.inGameMessage.Visible);
             Assert.Equal(message, h.App.gui.inGameMessage.Text);
             h.Frames(25, 0.1f);
-            Assert.False(Field<bool>(h.Level, "finished"));
+            Assert.False(AppHarness.Field<bool>(h.Level, "finished"));
             h.Frames(30, 0.1f);
-            Assert.True(Field<bool>(h.Level, "finished"));
+            Assert.True(AppHarness.Field<bool>(h.Level, "finished"));
             Assert.Equal(win, AppHarness.Shown(h.App.gui.endStoryOverlay));
             Assert.Equal(!win, AppHarness.Shown(h.App.gui.chooseChapterOverlay));
         }
@@ -286,8 +262,8 @@ namespace JOTDR.Tests
                 Assert.Equal(endingText, h.App.gui.endStoryText.Text);
             else
                 Assert.Equal(2, h.App.gui.chooseChapterList.ItemCount);
-            Assert.Equal("sound\\menu_music.ogg", Field<string>(h.App.soundController, "musicSource"));
-            Assert.True(FreeSLDotNet.fslSoundIsPlaying(Field<uint?>(h.App.soundController, "musicSound").Value));
+            Assert.Equal("sound\\menu_music.ogg", AppHarness.Field<string>(h.App.soundController, "musicSource"));
+            Assert.True(FreeSLDotNet.fslSoundIsPlaying(AppHarness.Field<uint?>(h.App.soundController, "musicSound").Value));
         }
     }
 }

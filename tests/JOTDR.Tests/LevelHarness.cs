@@ -18,7 +18,6 @@ namespace JOTDR.Tests
     // Level.CreateSoldiers, WallSection), objectives (Set), then Begin(texts) or Play(), and Frames(n, seconds).
     internal sealed class LevelHarness : IDisposable
     {
-        private const BindingFlags AnyInstance = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
         public readonly AppHarness Host = new AppHarness();
         public readonly Application App;
         public readonly Level Level;
@@ -82,19 +81,19 @@ namespace JOTDR.Tests
 
         public T Get<T>(string field)
         {
-            return (T)typeof(Level).GetField(field, AnyInstance).GetValue(Level);
+            return AppHarness.Field<T>(Level, field);
         }
 
         public void Set(string field, object value)
         {
-            typeof(Level).GetField(field, AnyInstance).SetValue(Level, value);
+            AppHarness.SetField(Level, field, value);
         }
 
         public object Call(string method, params object[] arguments)
         {
             try
             {
-                return typeof(Level).GetMethod(method, AnyInstance).Invoke(Level, arguments);
+                return typeof(Level).GetMethod(method, AppHarness.AnyInstance).Invoke(Level, arguments);
             }
             catch (TargetInvocationException ex)
             {
@@ -108,6 +107,22 @@ namespace JOTDR.Tests
             return Get<LinkedList<GameObject>>(list);
         }
 
+        // The level's objects of that type.
+        public List<T> All<T>() where T : GameObject
+        {
+            List<T> found = new List<T>();
+            foreach (GameObject gameObject in Objects("gameObjects"))
+                if (gameObject is T)
+                    found.Add((T)gameObject);
+            return found;
+        }
+
+        // Where the object's nose (its -Z) points.
+        public static Vector3 Forward(GameObject gameObject)
+        {
+            return Vector3.TransformCoordinate(new Vector3(0, 0, -1), gameObject.PhysicsBody.Rotation);
+        }
+
         // As the parser adds objects.
         public T Add<T>(T gameObject) where T : GameObject
         {
@@ -115,9 +130,9 @@ namespace JOTDR.Tests
             return gameObject;
         }
 
-        public PlayerDragon Player(Vector3 position, float rotation, float hitPoints)
+        public PlayerDragon Player(Vector3 position, float rotation, float hitPoints, string objectID = null)
         {
-            PlayerDragon player = Add(new PlayerDragon(App.gui, Scene, World, Space, Level, App.mCamera, position, rotation, hitPoints, null, true));
+            PlayerDragon player = Add(new PlayerDragon(App.gui, Scene, World, Space, Level, App.mCamera, position, rotation, hitPoints, objectID, true));
             Set("playerDragon", player);
             return player;
         }
@@ -168,8 +183,8 @@ namespace JOTDR.Tests
             App.soundController.SetVolume(1.0f, 0.2f);
             App.gui.storyContainer.Alpha = 0.0f;
             App.soundController.StopMusic();
-            typeof(Application).GetField("currentState", AnyInstance).SetValue(App, DCState.InGame);
-            typeof(Application).GetField("currentLevel", AnyInstance).SetValue(App, Level);
+            AppHarness.SetField(App, "currentState", DCState.InGame);
+            AppHarness.SetField(App, "currentLevel", Level);
             App.gui.storyOverlay.Show();
             App.FadeIn();
         }

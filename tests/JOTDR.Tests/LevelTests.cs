@@ -19,22 +19,10 @@ namespace JOTDR.Tests
             h.Dispose();
         }
 
-        private static T Field<T>(object owner, string name)
-        {
-            return AppHarness.Field<T>(owner, name);
-        }
-
-        private static Vector3 Forward(GameObject gameObject)
-        {
-            return Vector3.TransformCoordinate(new Vector3(0, 0, -1), gameObject.PhysicsBody.Rotation);
-        }
-
         private List<FireBall> FireBalls(GameObject from)
         {
-            List<FireBall> fireBalls = new List<FireBall>();
-            foreach (GameObject gameObject in h.Objects("gameObjects"))
-                if (gameObject is FireBall && Field<GameObject>(gameObject, "generatingObject") == from)
-                    fireBalls.Add((FireBall)gameObject);
+            List<FireBall> fireBalls = h.All<FireBall>();
+            fireBalls.RemoveAll(delegate(FireBall fireBall) { return AppHarness.Field<GameObject>(fireBall, "generatingObject") != from; });
             return fireBalls;
         }
 
@@ -61,15 +49,13 @@ namespace JOTDR.Tests
         {
             h.Level.CreateSoldiers(4999, 4940, 2, 60, 1, 30, "soldier1_", ObjectSide.AgainstPlayer, 0, 10, "soldier", null);
             FireBall fireBall = FireBalls(DiveAndFire())[0];
-            for (int i = 0; i < 10 && !Field<bool>(fireBall, "finished"); i++)
+            for (int i = 0; i < 10 && !AppHarness.Field<bool>(fireBall, "finished"); i++)
                 h.Frames(1, 0.05f);
-            Assert.True(Field<bool>(fireBall, "finished"));
-            List<Soldier> hit = new List<Soldier>();
-            foreach (GameObject gameObject in h.Objects("gameObjects"))
-                if (gameObject is Soldier && Field<float>(gameObject, "hitPoints") < 10)
-                    hit.Add((Soldier)gameObject);
+            Assert.True(AppHarness.Field<bool>(fireBall, "finished"));
+            List<Soldier> hit = h.All<Soldier>();
+            hit.RemoveAll(delegate(Soldier soldier) { return AppHarness.Field<float>(soldier, "hitPoints") >= 10; });
             Assert.Single(hit);
-            Assert.Equal(0f, Field<float>(hit[0], "hitPoints"));
+            Assert.Equal(0f, AppHarness.Field<float>(hit[0], "hitPoints"));
             // Thrown up and away from the fireball, which came from +Z.
             Assert.True(hit[0].PhysicsBody.Velocity.Y > 0 && hit[0].PhysicsBody.Velocity.Z < -5);
             h.Frames(60, 0.05f);
@@ -114,12 +100,12 @@ namespace JOTDR.Tests
                 DiveAndFire();
             }
             h.Frames(20, 0.05f);
-            Assert.Equal(10f, Field<float>(enemy, "hitPoints"));
+            Assert.Equal(10f, AppHarness.Field<float>(enemy, "hitPoints"));
             Assert.True(enemy.IsTarget);
             h.Frames(1, 0.05f);
             Click(16);
             h.Frames(20, 0.05f);
-            Assert.Equal(0f, Field<float>(enemy, "hitPoints"));
+            Assert.Equal(0f, AppHarness.Field<float>(enemy, "hitPoints"));
             Assert.False(enemy.IsTarget);
             Assert.Contains(enemy, h.Objects("gameObjects"));
             h.Frames(60, 0.05f);
@@ -165,11 +151,11 @@ namespace JOTDR.Tests
             h.Play();
             h.Input.InjectMouseMove(60, 60);
             h.Frames(5, 0.05f);
-            Vector3 forward = Forward(player);
+            Vector3 forward = LevelHarness.Forward(player);
             Assert.Equal(invert ? -1 : 1, Math.Sign(forward.Y));
             h.Frames(5, 0.05f);
-            Assert.True(Forward(player).X > 0.01f);
-            float pitchChange = Math.Abs(Forward(player).Y - forward.Y);
+            Assert.True(LevelHarness.Forward(player).X > 0.01f);
+            float pitchChange = Math.Abs(LevelHarness.Forward(player).Y - forward.Y);
             Assert.True(simple ? pitchChange < 0.001f : pitchChange > 0.05f);
         }
 
@@ -231,7 +217,7 @@ namespace JOTDR.Tests
             h.Level.CreateSoldiers(4999, 6499, 2, 2, 1, 1, "soldier1_", ObjectSide.WithPlayer, 0, 10, "soldier", null);
             h.Play();
             h.Frames(60, 0.05f);
-            GameObject target = Field<GameObject>(enemy, "target");
+            GameObject target = AppHarness.Field<GameObject>(enemy, "target");
             Assert.IsType(groundFirst ? typeof(Soldier) : typeof(NonPlayerDragon), target);
             Assert.NotEqual<GameObject>(enemy, target);
         }
@@ -243,13 +229,13 @@ namespace JOTDR.Tests
             NonPlayerDragon enemy = h.Dragon(ObjectSide.AgainstPlayer, new Vector3(5000, 500, 3500), 180, 100, false);
             h.Play();
             bool fired = false;
-            for (int i = 0; i < 160 && !(fired && Field<NonPlayerDragonState>(enemy, "state") == NonPlayerDragonState.FlyingAway); i++)
+            for (int i = 0; i < 160 && !(fired && AppHarness.Field<NonPlayerDragonState>(enemy, "state") == NonPlayerDragonState.FlyingAway); i++)
             {
                 h.Frames(1, 0.05f);
                 fired |= FireBalls(enemy).Count > 0;
             }
             Assert.True(fired);
-            Assert.Equal(NonPlayerDragonState.FlyingAway, Field<NonPlayerDragonState>(enemy, "state"));
+            Assert.Equal(NonPlayerDragonState.FlyingAway, AppHarness.Field<NonPlayerDragonState>(enemy, "state"));
             Assert.True(player.HitPoints < 100);
             Assert.Equal(player.HitPoints / 100, h.App.gui.inGameHitPoints.Progress, 3);
         }
@@ -282,10 +268,10 @@ namespace JOTDR.Tests
             for (int i = 0; i < 40; i++)
             {
                 h.Frames(1, 0.05f);
-                avoided |= Field<NonPlayerDragonState>(enemy, "state") == NonPlayerDragonState.Avoiding;
+                avoided |= AppHarness.Field<NonPlayerDragonState>(enemy, "state") == NonPlayerDragonState.Avoiding;
             }
             Assert.True(avoided);
-            Assert.True(Forward(enemy).Z > 0.5f);
+            Assert.True(LevelHarness.Forward(enemy).Z > 0.5f);
         }
 
         // Esc once shows the message; twice leaves the level for the chapter list, or in test-level mode saves the
@@ -306,7 +292,7 @@ namespace JOTDR.Tests
             bool running = h.Frames(40, 0.05f);
             Assert.Equal(!testLevel, running);
             Assert.Equal(testLevel, File.Exists(h.Host.PathOf("UserSettings.xml")));
-            Assert.Equal(!testLevel, Field<bool>(h.Level, "finished"));
+            Assert.Equal(!testLevel, AppHarness.Field<bool>(h.Level, "finished"));
             Assert.Equal(!testLevel, AppHarness.Shown(h.App.gui.chooseChapterOverlay));
         }
     }

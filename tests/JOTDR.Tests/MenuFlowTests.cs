@@ -22,11 +22,6 @@ namespace JOTDR.Tests
                 .Invoke(null, new object[] { e });
         }
 
-        private static void WriteUserSettings(AppHarness h, string inner)
-        {
-            File.WriteAllText(h.PathOf("UserSettings.xml"), "<settings>" + inner + "</settings>");
-        }
-
         [Fact]
         public void MusicVolumeFromZeroToTenReachesTheMusicGain()
         {
@@ -35,16 +30,12 @@ namespace JOTDR.Tests
                 h.StartInMainMenu();
                 h.Click(h.Gui.mainSettingsButton);
                 h.Click(h.Gui.settingsSoundButton);
-                RaltaRio.GUI.Button up = AppHarness.Field<RaltaRio.GUI.Button>(h.Gui.musicVolumeValue, "upButton");
-                RaltaRio.GUI.Button down = AppHarness.Field<RaltaRio.GUI.Button>(h.Gui.musicVolumeValue, "downButton");
                 uint music = AppHarness.Field<uint?>(h.App.soundController, "musicSound").Value;
-                for (int i = 0; i < 6; i++)
-                    h.Click(down);
+                h.ClickPart(h.Gui.musicVolumeValue, "downButton", 6);
                 Assert.Equal(0f, FreeSLDotNet.fslSoundGetGain(music));
-                h.Click(up);
+                h.ClickPart(h.Gui.musicVolumeValue, "upButton", 1);
                 Assert.Equal(0.1f, FreeSLDotNet.fslSoundGetGain(music), 5);
-                for (int i = 0; i < 10; i++)
-                    h.Click(up);
+                h.ClickPart(h.Gui.musicVolumeValue, "upButton", 10);
                 Assert.Equal(1f, FreeSLDotNet.fslSoundGetGain(music));
                 Assert.Equal(10, h.App.userSettings.musicVolume);
             }
@@ -118,7 +109,7 @@ namespace JOTDR.Tests
                 chapter3.Attributes["nameTextID"].Value = "chapter3Name";
                 story.DocumentElement.AppendChild(chapter3);
                 story.Save(h.PathOf("stories/Main/Main.story.xml"));
-                WriteUserSettings(h, "<language>german</language><storySettings><story storyID=\"Main\" chapter=\"2\" /></storySettings>");
+                h.WriteUserSettings("<language>german</language><storySettings><story storyID=\"Main\" chapter=\"2\" /></storySettings>");
 
                 h.StartInMainMenu();
                 h.Click(h.Gui.mainPlayButton);
@@ -142,7 +133,7 @@ namespace JOTDR.Tests
         {
             using (AppHarness h = new AppHarness())
             {
-                WriteUserSettings(h, "<testLevel enabled=\"True\" storyID=\"Main\" level=\"2\" />");
+                h.WriteUserSettings("<testLevel enabled=\"True\" storyID=\"Main\" level=\"2\" />");
                 h.Start();
                 Assert.True(AppHarness.Shown(h.Gui.loadingOverlay));
                 Assert.Equal("Main", AppHarness.Field<string>(h.App, "currentStoryID"));
@@ -217,11 +208,7 @@ namespace JOTDR.Tests
                 if (content == null)
                     File.Delete(h.PathOf(path));
                 else if (Directory.Exists(h.PathOf(content)))
-                {
-                    Directory.CreateDirectory(h.PathOf(path));
-                    foreach (string file in Directory.GetFiles(h.PathOf(content)))
-                        File.Copy(file, Path.Combine(h.PathOf(path), Path.GetFileName(file)));
-                }
+                    AppHarness.CopyFolder(h.PathOf(content), h.PathOf(path));
                 else
                     File.WriteAllText(h.PathOf(path), content);
                 CustomException e = (CustomException)Assert.Throws(expected, delegate { h.Start(); });

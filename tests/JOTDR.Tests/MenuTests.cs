@@ -1,4 +1,3 @@
-using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using OgreDotNet;
@@ -35,18 +34,12 @@ namespace JOTDR.Tests
             text.Save(h.PathOf("ProgramText.de.xml"));
         }
 
-        private static void ClickPart(AppHarness h, object item, string part, int times)
-        {
-            for (int i = 0; i < times; i++)
-                h.Click(AppHarness.Field<Button>(item, part));
-        }
-
         [Fact]
         public void LaunchDialogChoicesReachTheRenderSystemAndTheSavedSettings()
         {
             using (AppHarness h = new AppHarness())
             {
-                File.WriteAllText(h.PathOf("UserSettings.xml"), "<settings><fullscreen>On</fullscreen><vSync>Off</vSync></settings>");
+                h.WriteUserSettings("<fullscreen>On</fullscreen><vSync>Off</vSync>");
                 h.Start(delegate(Form form)
                 {
                     ((ComboBox)form.Controls["displayDevices"]).SelectedIndex = -1;
@@ -75,7 +68,7 @@ namespace JOTDR.Tests
         {
             using (AppHarness h = new AppHarness())
             {
-                File.WriteAllText(h.PathOf("UserSettings.xml"), "<settings><videoMode>1600 x 1200 @ 32-bit colour</videoMode></settings>");
+                h.WriteUserSettings("<videoMode>1600 x 1200 @ 32-bit colour</videoMode>");
                 h.Start();
                 Assert.Equal("1024 x 768 @ 32-bit colour", h.App.userSettings.videoMode);
                 Assert.Equal(1024, h.App.mViewport.ActualWidth);
@@ -111,8 +104,7 @@ namespace JOTDR.Tests
         {
             using (AppHarness h = new AppHarness())
             {
-                h.Start();
-                h.SkipTitle();
+                h.StartInMainMenu();
                 h.Click(h.Gui.mainKeysButton);
                 Assert.True(AppHarness.Shown(h.Gui.keysOverlay));
                 Assert.False(AppHarness.Shown(h.Gui.mainOverlay));
@@ -128,9 +120,8 @@ namespace JOTDR.Tests
             using (AppHarness h = new AppHarness())
             {
                 AddGerman(h);
-                File.WriteAllText(h.PathOf("UserSettings.xml"), "<settings><language>english</language></settings>");
-                h.Start();
-                h.SkipTitle();
+                h.WriteUserSettings("<language>english</language>");
+                h.StartInMainMenu();
                 h.Click(h.Gui.mainSettingsButton);
                 h.Click(h.Gui.settingsLanguageButton);
                 h.Click(AppHarness.ListLine(h.Gui.languageList, "Deutsch"));
@@ -152,8 +143,7 @@ namespace JOTDR.Tests
         {
             using (AppHarness h = new AppHarness())
             {
-                h.Start();
-                h.SkipTitle();
+                h.StartInMainMenu();
                 h.Click(h.Gui.mainSettingsButton);
                 h.Click(h.Gui.settingsDifficultyButton);
                 Button[] buttons = new Button[] { h.Gui.difficultyEasyButton, h.Gui.difficultyHighButton, h.Gui.difficultyAdvancedButton, h.Gui.difficultyNormalButton };
@@ -173,19 +163,18 @@ namespace JOTDR.Tests
         {
             using (AppHarness h = new AppHarness())
             {
-                h.Start();
-                h.SkipTitle();
+                h.StartInMainMenu();
                 h.Click(h.Gui.mainSettingsButton);
                 h.Click(h.Gui.settingsControlsButton);
-                ClickPart(h, h.Gui.invertMouseValue, "topButton", 1);
+                h.ClickPart(h.Gui.invertMouseValue, "topButton", 1);
                 Assert.True(h.App.userSettings.invertMouse);
-                ClickPart(h, h.Gui.invertMouseValue, "bottomButton", 1);
+                h.ClickPart(h.Gui.invertMouseValue, "bottomButton", 1);
                 Assert.False(h.App.userSettings.invertMouse);
-                ClickPart(h, h.Gui.mouseSensitivityHorizontalValue, "upButton", 6);
+                h.ClickPart(h.Gui.mouseSensitivityHorizontalValue, "upButton", 6);
                 Assert.Equal(1.0m, h.App.userSettings.mouseSensitivityHorizontal);
-                ClickPart(h, h.Gui.mouseSensitivityVerticalValue, "downButton", 5);
+                h.ClickPart(h.Gui.mouseSensitivityVerticalValue, "downButton", 5);
                 Assert.Equal(0.1m, h.App.userSettings.mouseSensitivityVertical);
-                ClickPart(h, h.Gui.mouseSensitivityVerticalValue, "upButton", 2);
+                h.ClickPart(h.Gui.mouseSensitivityVerticalValue, "upButton", 2);
                 Assert.Equal(0.3m, h.App.userSettings.mouseSensitivityVertical);
             }
         }
@@ -195,28 +184,27 @@ namespace JOTDR.Tests
         {
             using (AppHarness h = new AppHarness())
             {
-                h.Start();
-                h.SkipTitle();
+                h.StartInMainMenu();
                 h.Click(h.Gui.mainSettingsButton);
                 h.Click(h.Gui.settingsDisplayButton);
-                ClickPart(h, h.Gui.treePercentageValue, "downButton", 1);
+                h.ClickPart(h.Gui.treePercentageValue, "downButton", 1);
                 Assert.Equal(80, h.App.userSettings.treePercentage);
-                ClickPart(h, h.Gui.treePercentageValue, "downButton", 5);
+                h.ClickPart(h.Gui.treePercentageValue, "downButton", 5);
                 Assert.Equal(0, h.App.userSettings.treePercentage);
-                ClickPart(h, h.Gui.treePercentageValue, "upButton", 1);
+                h.ClickPart(h.Gui.treePercentageValue, "upButton", 1);
                 Assert.Equal(20, h.App.userSettings.treePercentage);
 
-                ClickPart(h, h.Gui.shadowsValue, "topButton", 1);
+                h.ClickPart(h.Gui.shadowsValue, "topButton", 1);
                 Assert.True(h.App.userSettings.shadows);
                 Assert.Equal(OgreDotNet.ShadowTechnique.SHADOWTYPE_STENCIL_ADDITIVE, AppHarness.Field<OgreDotNet.ShadowTechnique>(h.App.mSceneManager, "shadowTechnique"));
-                ClickPart(h, h.Gui.shadowsValue, "bottomButton", 1);
+                h.ClickPart(h.Gui.shadowsValue, "bottomButton", 1);
                 Assert.Equal(OgreDotNet.ShadowTechnique.SHADOWTYPE_NONE, AppHarness.Field<OgreDotNet.ShadowTechnique>(h.App.mSceneManager, "shadowTechnique"));
-                ClickPart(h, h.Gui.shadersValue, "bottomButton", 1);
+                h.ClickPart(h.Gui.shadersValue, "bottomButton", 1);
                 Assert.Equal("Default", AppHarness.Field<string>(h.App.mViewport, "materialScheme"));
-                ClickPart(h, h.Gui.shadersValue, "topButton", 1);
+                h.ClickPart(h.Gui.shadersValue, "topButton", 1);
                 Assert.Equal("UseShaders", AppHarness.Field<string>(h.App.mViewport, "materialScheme"));
-                ClickPart(h, h.Gui.castleQualityValue, "bottomButton", 1);
-                ClickPart(h, h.Gui.displayBarLabelsValue, "bottomButton", 1);
+                h.ClickPart(h.Gui.castleQualityValue, "bottomButton", 1);
+                h.ClickPart(h.Gui.displayBarLabelsValue, "bottomButton", 1);
                 Assert.False(h.App.userSettings.higherQualityCastleShading);
                 Assert.False(h.App.userSettings.displayBarLabels);
             }

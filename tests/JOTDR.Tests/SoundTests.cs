@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using RaltaRio.CustomExceptions;
 using RaltaRio.JOTDR;
 using RaltaRio.Sound;
@@ -15,11 +14,6 @@ namespace JOTDR.Tests
         public void Dispose()
         {
             soundController.CleanUp();
-        }
-
-        private static T PrivateField<T>(object owner, string name)
-        {
-            return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
         }
 
         private SoundInstance PlayAt(Sound sound, float x, bool loop)
@@ -90,16 +84,16 @@ namespace JOTDR.Tests
             soundController.SetVolume(1f, 0.5f, 1f);
 
             soundController.Update(0.6f);
-            Assert.Equal(0f, PrivateField<float>(soundController, "fadeVolume"));
+            Assert.Equal(0f, AppHarness.Field<float>(soundController, "fadeVolume"));
             soundController.Update(0.6f);
-            Assert.Equal(0.3f, PrivateField<float>(soundController, "fadeVolume"), 4);
+            Assert.Equal(0.3f, AppHarness.Field<float>(soundController, "fadeVolume"), 4);
             soundController.Update(1f);
             soundController.Update(1f);
-            Assert.Equal(1f, PrivateField<float>(soundController, "fadeVolume"));
+            Assert.Equal(1f, AppHarness.Field<float>(soundController, "fadeVolume"));
 
             soundController.SetVolume(0.2f, 0.5f);
             soundController.Update(1f);
-            Assert.Equal(0.5f, PrivateField<float>(soundController, "fadeVolume"), 4);
+            Assert.Equal(0.5f, AppHarness.Field<float>(soundController, "fadeVolume"), 4);
         }
 
         [Fact]
@@ -107,7 +101,7 @@ namespace JOTDR.Tests
         {
             soundController.SetMusicVolume(1.7f);
             soundController.PlayMusic("sound\\menu_music.ogg", true);
-            uint music = PrivateField<uint?>(soundController, "musicSound").Value;
+            uint music = AppHarness.Field<uint?>(soundController, "musicSound").Value;
             Assert.Equal(1f, FreeSLDotNet.fslSoundGetGain(music));
 
             soundController.SetMusicVolume(-0.5f);
