@@ -195,6 +195,11 @@ namespace OgreDotNet
             this.creator = creator;
         }
 
+        public SceneNode GetParentSceneNode()
+        {
+            return (SceneNode)parent;
+        }
+
         public SceneNode CreateChildSceneNode()
         {
             return CreateChildSceneNode((string)null);

@@ -118,6 +118,11 @@ namespace JOTDR.Tests
 
             Assert.Equal("A,B,C D,E, E,, E,, B,C,D A,B,C A,B,C", seen);
             Assert.Equal(new ushort[] { 1, 4 }, selected);
+
+            Click(0.735f, 0.405f);
+            list.ClearList();
+            list.AddListItem("F");
+            Assert.Equal("F,,", Lines());
         }
 
         [Fact]

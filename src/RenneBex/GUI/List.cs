@@ -271,6 +271,7 @@ namespace RaltaRio.GUI
         public void ClearList()
         {
             options.Clear();
+            scrollPosition = 0;
             UpdateText();
         }
 

@@ -193,7 +193,7 @@ namespace RaltaRio.JOTDR
             if (ogreSceneNode != null)
             {
                 ogreSceneNode.DetachAllObjects();
-                sceneManager.GetRootSceneNode().RemoveChild(ogreSceneNode);
+                ogreSceneNode.GetParentSceneNode().RemoveChild(ogreSceneNode);
                 ogreSceneNode.Dispose();
                 ogreSceneNode = null;
             }
