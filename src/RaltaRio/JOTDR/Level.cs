@@ -88,7 +88,7 @@ namespace RaltaRio.JOTDR
         Ray groundRay;
         RaySceneQuery groundRaySceneQuery;
 
-        int precipitationType = 0;
+        int precipitationType = NO_PRECIPITATION;
 
         #endregion Private Variables
 
@@ -290,7 +290,7 @@ namespace RaltaRio.JOTDR
                         plane.D = distance;
                         plane.Normal = new OgreVector3(0.0f, -1.0f, 0);
 
-                        this.sceneManager.SetSkyPlane(true, plane, material, scale, (float)tiles, true, bow, segments, segments);
+                        this.sceneManager.SetSkyPlane(true, plane, material, scale, tiles, true, bow, segments, segments);
                     }
                     else if (subNode.Name == "fog")
                     {
@@ -555,7 +555,7 @@ namespace RaltaRio.JOTDR
             gameObjects_Targets = new LinkedList<GameObject>();
             gameObjects_Dragons = new LinkedList<GameObject>();
 
-            int dragonNameCountW = 1;
+            int dragonNameCount = 1;
             int catapultNameCount = 1;
             int soldierNameCount = 1;
 
@@ -628,7 +628,7 @@ namespace RaltaRio.JOTDR
                     }
 
                     AddGameObject(new NonPlayerDragon(this.sceneManager, physicsWorld, physicsSpace, this,
-                                                    "npd" + dragonName + dragonNameCountW,
+                                                    "npd" + dragonName + dragonNameCount,
                                                     new Vector3(float.Parse(subNode.Attributes["x"].Value),
                                                                 float.Parse(subNode.Attributes["y"].Value),
                                                                 float.Parse(subNode.Attributes["z"].Value)),
@@ -638,7 +638,7 @@ namespace RaltaRio.JOTDR
                                                     targetGround, 
                                                     subNode.Attributes["model"].Value,
                                                     dragonID));
-                    dragonNameCountW++;
+                    dragonNameCount++;
                 }
                 else if (subNode.Name == "catapult")
                 {
@@ -1153,7 +1153,7 @@ namespace RaltaRio.JOTDR
                     if (mainApplication.userSettings.difficultyLevel == DifficultyLevel.Easy)
                     {
                         objectiveMustKeepSoldierPercentage = 
-                            objectiveMustKeepSoldierPercentage == null ? (float?)null : objectiveMustKeepSoldierPercentage * 0.1f;
+                            objectiveMustKeepSoldierPercentage == null ? null : objectiveMustKeepSoldierPercentage * 0.1f;
                     }
                     if (node.Attributes["textID"] != null)
                     {
@@ -1974,93 +1974,93 @@ namespace RaltaRio.JOTDR
 
         void CreateWallSection(float X, float Y, float Z, float worldRotation, float localRotation)
         {
-            float totalRotaiton = worldRotation + localRotation;
+            float totalRotation = worldRotation + localRotation;
 
-            Matrix rotate = Matrix.RotationY(new Degree(totalRotaiton * -1).ValueRadians());
+            Matrix rotate = Matrix.RotationY(new Degree(totalRotation * -1).ValueRadians());
             Vector3 newPosition;
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-20,0,0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-10,0,0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(0, 0, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(10, 0, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(20, 0, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), false, totalRotation, 1));
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-22.5f, 6, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 2));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 2));
             newPosition = Vector3.TransformCoordinate(new Vector3(-15, 6, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-5, 6, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(5, 6, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(15, 6, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(22.5f, 6, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 2));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 2));
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-20, 12, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-10, 12, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(0, 12, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(10, 12, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(20, 12, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-22.5f, 18, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 2));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 2));
             newPosition = Vector3.TransformCoordinate(new Vector3(-15, 18, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-5, 18, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(5, 18, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(15, 18, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(22.5f, 18, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 2));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 2));
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-20, 24, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-10, 24, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(0, 24, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(10, 24, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(20, 24, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-22.5f, 30, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 2));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 2));
             newPosition = Vector3.TransformCoordinate(new Vector3(-15, 30, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-5, 30, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(5, 30, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(15, 30, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(22.5f, 30, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 2));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 2));
 
             newPosition = Vector3.TransformCoordinate(new Vector3(-20, 36, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(-10, 36, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(0, 36, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(10, 36, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
             newPosition = Vector3.TransformCoordinate(new Vector3(20, 36, 0), rotate);
-            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotaiton, 1));
+            AddGameObject(new WallBlock(sceneManager, physicsWorld, physicsSpace, this, new Vector3(X + newPosition.X, Y + newPosition.Y, Z + newPosition.Z), true, totalRotation, 1));
         }
 
         public void FillInMessage(ref string message, XmlNodeList storyTranslationText, string textID)
@@ -2201,8 +2201,7 @@ namespace RaltaRio.JOTDR
             RaySceneQueryResult result = groundHeightRaySceneQuery.execute();
             foreach (RaySceneQueryResultEntry entry in result)
             {
-                float height = entry.getWorldFragment().getSingleIntersection().y;
-                return height;
+                return entry.getWorldFragment().getSingleIntersection().y;
             }
             return 0.0f;
         }
