@@ -138,7 +138,7 @@ namespace RaltaRio.JOTDR
             this.ogreSceneNode.SetFixedYawAxis(true, Math3D.Vector3.UnitY);
 
             this.animationController = new AnimationController(this.ogreEntity);
-            this.animationController.AddAnimation("Flapping", false, (2f + (this.speed - 0.9f)), 0.5f, 0.5f, TransitionMethod.InstantFade, true);
+            this.animationController.AddAnimation("Flapping", false, (flappingSpeed + (this.speed - 0.9f)), 0.5f, 0.5f, TransitionMethod.InstantFade, true);
             this.animState = DragonAnimState.Flapping;
 
             this.animationControllerLegs = new AnimationController(this.ogreEntity);
@@ -462,8 +462,7 @@ namespace RaltaRio.JOTDR
 
             if (this.slideVector != null)
             {
-                Vector3 slideVectorDelta = this.slideVector.Value; // slideVectorDelta is the direction the dragon needs to slide
-                this.physicsBody.Position += slideVectorDelta;
+                this.physicsBody.Position += this.slideVector.Value; // slideVector is the direction the dragon needs to slide
 
                 this.ogreSceneNode.Position = new Math3D.Vector3(this.physicsBody.Position.X, this.physicsBody.Position.Y, this.physicsBody.Position.Z);
 
@@ -506,19 +505,19 @@ namespace RaltaRio.JOTDR
 
                     Vector3 targetLocation;
 
-                    Vector3 sweetSpot = this.physicsBody.Position - this.target.PhysicsBody.Position;
+                    Vector3 targetToDragon = this.physicsBody.Position - this.target.PhysicsBody.Position;
 
-                    float halfway;
+                    float leadDistance;
 
-                    if (sweetSpot.LengthSq() > 2000f * 2000f || sweetSpot.LengthSq() < 500f * 500f)
+                    if (targetToDragon.LengthSq() > 2000f * 2000f || targetToDragon.LengthSq() < 500f * 500f)
                     {
-                        halfway = 0f;
+                        leadDistance = 0f;
                         targetLocation = this.target.PhysicsBody.Position;
                     }
                     else
                     {
                         // Get closer the further away the target is.  We want to attack from a constant distance
-                        halfway = ((sweetSpot.Length() - 500f) / (1500f)) * 200f;
+                        leadDistance = ((targetToDragon.Length() - 500f) / (1500f)) * 200f;
 
                         // Adjust speed based on how fast the player is going, but only if you're a dragon
                         if (this.target.GetType() != typeof(Soldier) &&
@@ -526,12 +525,12 @@ namespace RaltaRio.JOTDR
                              this.target.GetType() == typeof(PlayerDragon))
                         {
                             PlayerDragon targetPlayerDragon = (PlayerDragon)this.target;
-                            halfway *= targetPlayerDragon.currentForwardsVelocity / 100f;
+                            leadDistance *= targetPlayerDragon.currentForwardsVelocity / 100f;
                         }
 
                         // Fly slightly ahead of the target, taking into account the speed it's going
                         targetLocation = this.target.PhysicsBody.Position + Vector3.TransformCoordinate(
-                            new Vector3(0f, 0f, halfway * -1), this.target.PhysicsBody.Rotation);
+                            new Vector3(0f, 0f, leadDistance * -1), this.target.PhysicsBody.Rotation);
                     }
 
                     this.ogreSceneNode.LookAt(new Math3D.Vector3(targetLocation.X, targetLocation.Y, targetLocation.Z), Node.TransformSpace.TS_WORLD);
@@ -569,7 +568,7 @@ namespace RaltaRio.JOTDR
                     }
 
                     if (Vector3.Dot(Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), this.physicsBody.Rotation),
-                        Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), Matrix.RotationQuaternion(new Quaternion(this.ogreSceneNode.Orientation.x, this.ogreSceneNode.Orientation.y, this.ogreSceneNode.Orientation.z, this.ogreSceneNode.Orientation.w)))) > 0.99 && sweetSpot.LengthSq() < 2000f * 2000f)
+                        Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), Matrix.RotationQuaternion(new Quaternion(this.ogreSceneNode.Orientation.x, this.ogreSceneNode.Orientation.y, this.ogreSceneNode.Orientation.z, this.ogreSceneNode.Orientation.w)))) > 0.99 && targetToDragon.LengthSq() < 2000f * 2000f)
                     {
                         this.ogreSceneNode.Orientation = Math3D.Quaternion.FromAngleAxis(0f, Math3D.Vector3.UnitY);
                         this.ogreSceneNode.SetFixedYawAxis(true, Math3D.Vector3.UnitY);
@@ -585,9 +584,7 @@ namespace RaltaRio.JOTDR
                             this.timeSinceLastFireball = 0f;
 
                             // Should we create the fireball?  First work out how far away the target is.
-                            Vector3 tempSweetSpot = (targetLocation - newBallPosition);
-
-                            if (level.IsFriendlyDragonInWayOfFireball(newBallPosition, Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), matrix), this.name, tempSweetSpot.LengthSq(), this.objectSide) == false)
+                            if (level.IsFriendlyDragonInWayOfFireball(newBallPosition, Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), matrix), this.name, (targetLocation - newBallPosition).LengthSq(), this.objectSide) == false)
                             {
                                 this.level.AddObject(new FireBall(this.sceneManager, this.physicsWorld, this.physicsSpace, this.level,
                                     matrix, newBallPosition, this,
@@ -599,11 +596,11 @@ namespace RaltaRio.JOTDR
                         {
                             if (this.animState == DragonAnimState.FlappingFast)
                             {
-                                this.animationController.AddAnimation("Flapping", true, (2f + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
+                                this.animationController.AddAnimation("Flapping", true, (flappingSpeed + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
                             }
                             else
                             {
-                                this.animationController.AddAnimation("Flapping", false, (2f + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
+                                this.animationController.AddAnimation("Flapping", false, (flappingSpeed + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
                             }
 
                             this.animState = DragonAnimState.Flapping;
@@ -613,7 +610,7 @@ namespace RaltaRio.JOTDR
                     {
                         if (this.simpleControls == false)
                         {
-                            this.ogreSceneNode.SetFixedYawAxis(true, new Math3D.Vector3(sweetSpot.X, sweetSpot.Y, sweetSpot.Z));
+                            this.ogreSceneNode.SetFixedYawAxis(true, new Math3D.Vector3(targetToDragon.X, targetToDragon.Y, targetToDragon.Z));
                         }
 
                         if (this.animState != DragonAnimState.Gliding)
@@ -630,18 +627,18 @@ namespace RaltaRio.JOTDR
                         {
                             if (this.animState == DragonAnimState.FlappingFast)
                             {
-                                this.animationController.AddAnimation("Flapping", true, (2f + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
+                                this.animationController.AddAnimation("Flapping", true, (flappingSpeed + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
                             }
                             else
                             {
-                                this.animationController.AddAnimation("Flapping", false, (2f + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
+                                this.animationController.AddAnimation("Flapping", false, (flappingSpeed + (this.speed - 0.9f)), 1f, 1f, TransitionMethod.WaitOnPreviousTransition, true);
                             }
 
                             this.animState = DragonAnimState.Flapping;
                         }
                     }
 
-                    if (sweetSpot.LengthSq() < 2000f * 2000f)
+                    if (targetToDragon.LengthSq() < 2000f * 2000f)
                     {
                         this.hasBeenInRangeOfTarget = true;
                     }
@@ -649,9 +646,9 @@ namespace RaltaRio.JOTDR
                     // Work out if this is the first frame that the target got behind the dragon
                     bool targetIsInFront;
                     bool targetPassedBehind = false;
-                    Vector3 vectorToTarget = Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), physicsBody.Rotation);
-                    Vector3 vectorTargetToDragon = target.PhysicsBody.Position - physicsBody.Position;
-                    if (Vector3.Dot(vectorToTarget, vectorTargetToDragon) < 0f)
+                    Vector3 dragonForward = Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), physicsBody.Rotation);
+                    Vector3 dragonToTarget = target.PhysicsBody.Position - physicsBody.Position;
+                    if (Vector3.Dot(dragonForward, dragonToTarget) < 0f)
                     {
                         targetIsInFront = false;
                     }
@@ -661,7 +658,7 @@ namespace RaltaRio.JOTDR
                     }
 
                     if (this.targetWasInFront != null && targetIsInFront == false && this.targetWasInFront == true &&
-                        sweetSpot.LengthSq() < 2000f * 2000f)
+                        targetToDragon.LengthSq() < 2000f * 2000f)
                     {
                         targetPassedBehind = true;
                     }
@@ -733,8 +730,8 @@ namespace RaltaRio.JOTDR
                 case NonPlayerDragonState.NoTarget:
                     this.ogreSceneNode.SetFixedYawAxis(true, Math3D.Vector3.UnitY);
 
-                    Vector3 go2 = Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), this.physicsBody.Rotation);
-                    this.ogreSceneNode.LookAt(new Math3D.Vector3(this.physicsBody.Position.X + go2.X, this.physicsBody.Position.Y + go2.Y, this.physicsBody.Position.Z + go2.Z), Node.TransformSpace.TS_WORLD);
+                    Vector3 aheadDirection = Vector3.TransformCoordinate(new Vector3(0f, 0f, -1f), this.physicsBody.Rotation);
+                    this.ogreSceneNode.LookAt(new Math3D.Vector3(this.physicsBody.Position.X + aheadDirection.X, this.physicsBody.Position.Y + aheadDirection.Y, this.physicsBody.Position.Z + aheadDirection.Z), Node.TransformSpace.TS_WORLD);
                     this.physicsBody.Rotation = Matrix.RotationQuaternion(Quaternion.Slerp(
                         Microsoft.DirectX.Quaternion.RotationMatrix(this.physicsBody.Rotation),
                                 new Quaternion(this.ogreSceneNode.Orientation.x, this.ogreSceneNode.Orientation.y, this.ogreSceneNode.Orientation.z, this.ogreSceneNode.Orientation.w), 0.5f * timeSinceLastFrame));
@@ -956,7 +953,7 @@ namespace RaltaRio.JOTDR
             float percentageNeckAngle = maxNeckAngle / 4f;
 
             float anglePieceSize = 0.1f;
-            float timePerAnglePiece = 1f / anglePieceSize;
+            float anglePiecesPerSecond = 1f / anglePieceSize;
 
             float neckSpeed = 0.01f;
             if (this.neckPitch < this.pitch)
@@ -1002,13 +999,13 @@ namespace RaltaRio.JOTDR
 
             HeadPosition newPosition = new HeadPosition();
             newPosition.time = timeSinceLastFrame;
-            newPosition.pitch = percentageNeckAngle * skewPitch * timePerAnglePiece;
-            newPosition.roll = percentageNeckAngle * skewRoll * timePerAnglePiece;
+            newPosition.pitch = percentageNeckAngle * skewPitch * anglePiecesPerSecond;
+            newPosition.roll = percentageNeckAngle * skewRoll * anglePiecesPerSecond;
 
-            newPosition.orientation = Quaternion.RotationYawPitchRoll((new Degree((percentageNeckAngle * -skewRoll * timePerAnglePiece) / 2f)).ValueRadians(), (new Degree(percentageNeckAngle * skewPitch * timePerAnglePiece)).ValueRadians(), (new Degree(percentageNeckAngle * skewRoll * timePerAnglePiece)).ValueRadians())
+            newPosition.orientation = Quaternion.RotationYawPitchRoll((new Degree((percentageNeckAngle * -skewRoll * anglePiecesPerSecond) / 2f)).ValueRadians(), (new Degree(percentageNeckAngle * skewPitch * anglePiecesPerSecond)).ValueRadians(), (new Degree(percentageNeckAngle * skewRoll * anglePiecesPerSecond)).ValueRadians())
                 * Quaternion.RotationAxis(new Vector3(1f, 0f, 0f), new Degree((-flappingAdjustment *3) -2).ValueRadians());
 
-            newPosition.tailOrientation = Quaternion.RotationYawPitchRoll((new Degree((percentageNeckAngle * -skewRoll * timePerAnglePiece) / 2f)).ValueRadians(), (new Degree(percentageNeckAngle * -skewPitch * timePerAnglePiece)).ValueRadians(), (new Degree(percentageNeckAngle * skewRoll * timePerAnglePiece)).ValueRadians())
+            newPosition.tailOrientation = Quaternion.RotationYawPitchRoll((new Degree((percentageNeckAngle * -skewRoll * anglePiecesPerSecond) / 2f)).ValueRadians(), (new Degree(percentageNeckAngle * -skewPitch * anglePiecesPerSecond)).ValueRadians(), (new Degree(percentageNeckAngle * skewRoll * anglePiecesPerSecond)).ValueRadians())
                 * Quaternion.RotationAxis(new Vector3(1f, 0f, 0f), new Degree((flappingAdjustment * 5f) + 3).ValueRadians());
 
             this.headPositions.AddFirst(newPosition);
@@ -1045,7 +1042,7 @@ namespace RaltaRio.JOTDR
 
             int boneCount = 0;
             float totalPitch = 0f;
-            float totalGoingBackPitch = 0f;
+            float totalRoll = 0f;
             total = 0f;
             node = this.headPositions.First;
             while (node != null && node.Next != null && boneCount < boneList.Length)
@@ -1138,7 +1135,7 @@ namespace RaltaRio.JOTDR
                     if (boneCount <= 4)
                     {
                         totalPitch += tempPitch;
-                        totalGoingBackPitch += tempRoll;
+                        totalRoll += tempRoll;
                     }
 
                     ++boneCount;
@@ -1161,19 +1158,19 @@ namespace RaltaRio.JOTDR
 
             Bone headBone = this.ogreEntity.Skeleton.GetBone("Bone.011");
 
-            Vector3 positionDifference = new Vector3(this.ogreSceneNode.Position.x, this.ogreSceneNode.Position.y, this.ogreSceneNode.Position.z) + Vector3.TransformCoordinate(new Vector3(this.initialNeckPosition.x * 2, this.initialNeckPosition.y * 2, this.initialNeckPosition.z * 2),
+            Vector3 initialNeckWorldPosition = new Vector3(this.ogreSceneNode.Position.x, this.ogreSceneNode.Position.y, this.ogreSceneNode.Position.z) + Vector3.TransformCoordinate(new Vector3(this.initialNeckPosition.x * 2, this.initialNeckPosition.y * 2, this.initialNeckPosition.z * 2),
                 Matrix.RotationQuaternion(new Quaternion(this.ogreSceneNode.Orientation.x, this.ogreSceneNode.Orientation.y, this.ogreSceneNode.Orientation.z, this.ogreSceneNode.Orientation.w)));
 
-            Math3D.Quaternion testQuaternion = headBone.WorldOrientation * Math3D.Quaternion.FromAngleDegreeAxis(90, Math3D.Vector3.UnitX);
-            Quaternion test2Quaternion = new Quaternion(testQuaternion.x, testQuaternion.y, testQuaternion.z, testQuaternion.w);
-            test2Quaternion = Quaternion.Conjugate(test2Quaternion);
-            Math3D.Quaternion finalQuaternion = new Math3D.Quaternion(test2Quaternion.W, test2Quaternion.X, test2Quaternion.Y, test2Quaternion.Z);
+            Math3D.Quaternion headOrientation = headBone.WorldOrientation * Math3D.Quaternion.FromAngleDegreeAxis(90, Math3D.Vector3.UnitX);
+            Quaternion inverseHeadOrientation = new Quaternion(headOrientation.x, headOrientation.y, headOrientation.z, headOrientation.w);
+            inverseHeadOrientation = Quaternion.Conjugate(inverseHeadOrientation);
+            Math3D.Quaternion finalQuaternion = new Math3D.Quaternion(inverseHeadOrientation.W, inverseHeadOrientation.X, inverseHeadOrientation.Y, inverseHeadOrientation.Z);
             this.ogreSceneNode.Orientation = this.ogreSceneNode.Orientation * finalQuaternion * (this.initialNeckOrientation * Math3D.Quaternion.FromAngleDegreeAxis(90, Math3D.Vector3.UnitX));
 
-            Vector3 positionDifference2 = new Vector3(this.ogreSceneNode.Position.x, this.ogreSceneNode.Position.y, this.ogreSceneNode.Position.z) + Vector3.TransformCoordinate(new Vector3(headBone.WorldPosition.x * 2, headBone.WorldPosition.y * 2, headBone.WorldPosition.z * 2),
+            Vector3 currentNeckWorldPosition = new Vector3(this.ogreSceneNode.Position.x, this.ogreSceneNode.Position.y, this.ogreSceneNode.Position.z) + Vector3.TransformCoordinate(new Vector3(headBone.WorldPosition.x * 2, headBone.WorldPosition.y * 2, headBone.WorldPosition.z * 2),
                 Matrix.RotationQuaternion(new Quaternion(this.ogreSceneNode.Orientation.x, this.ogreSceneNode.Orientation.y, this.ogreSceneNode.Orientation.z, this.ogreSceneNode.Orientation.w)));
 
-            Vector3 finalPositionDifference = positionDifference2 - positionDifference;
+            Vector3 finalPositionDifference = currentNeckWorldPosition - initialNeckWorldPosition;
 
             this.ogreSceneNode.Position -= new Math3D.Vector3(finalPositionDifference.X, finalPositionDifference.Y, finalPositionDifference.Z);
             this.ogreSceneNode.Translate(0f, this.flappingAdjustment, 0f, Node.TransformSpace.TS_LOCAL);

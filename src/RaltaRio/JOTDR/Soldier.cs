@@ -322,8 +322,7 @@ namespace RaltaRio.JOTDR
                     break;
                 case SoldierState.RunningTowardsTarget:
                     
-                    Math3D.Vector3 quaternionDirection = new Math3D.Vector3(target.PhysicsBody.Position.X, physicsBody.Position.Y, target.PhysicsBody.Position.Z);
-                    ogreSceneNode.LookAt(quaternionDirection, Node.TransformSpace.TS_WORLD);
+                    ogreSceneNode.LookAt(new Math3D.Vector3(target.PhysicsBody.Position.X, physicsBody.Position.Y, target.PhysicsBody.Position.Z), Node.TransformSpace.TS_WORLD);
                     physicsBody.Rotation = Matrix.RotationQuaternion(Quaternion.Slerp(Quaternion.RotationMatrix(physicsBody.Rotation), new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w), 2 * timeSinceLastFrame));
 
                     walkingVelocity = Vector3.TransformCoordinate(new Vector3(0, 0, 10 * speed * -1), physicsBody.Rotation);
@@ -543,13 +542,13 @@ namespace RaltaRio.JOTDR
 
                             if (thisSoldierGroup == currentMoveGroup)
                             {
-                                Vector3 cross1 = Vector3.TransformCoordinate(new Vector3(0, 0, -1), physicsBody.Rotation);
-                                Vector3 cross2 = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationQuaternion(new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w)));
+                                Vector3 currentDirection = Vector3.TransformCoordinate(new Vector3(0, 0, -1), physicsBody.Rotation);
+                                Vector3 targetDirection = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationQuaternion(new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w)));
 
-                                cross1.Normalize();
-                                cross2.Normalize();
+                                currentDirection.Normalize();
+                                targetDirection.Normalize();
 
-                                if (Vector3.Dot(cross1, cross2) > 0.7f)
+                                if (Vector3.Dot(currentDirection, targetDirection) > 0.7f)
                                 {
                                     alreadyLookingAt = true;
                                 }
@@ -575,13 +574,13 @@ namespace RaltaRio.JOTDR
 
                             if (thisSoldierGroup == currentMoveGroup)
                             {
-                                Vector3 cross1 = Vector3.TransformCoordinate(new Vector3(0, 0, -1), physicsBody.Rotation);
-                                Vector3 cross2 = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationQuaternion(new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w)));
+                                Vector3 currentDirection = Vector3.TransformCoordinate(new Vector3(0, 0, -1), physicsBody.Rotation);
+                                Vector3 targetDirection = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationQuaternion(new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w)));
 
-                                cross1.Normalize();
-                                cross2.Normalize();
+                                currentDirection.Normalize();
+                                targetDirection.Normalize();
 
-                                if (Vector3.Dot(cross1, cross2) > 0.7f)
+                                if (Vector3.Dot(currentDirection, targetDirection) > 0.7f)
                                 {
                                     alreadyLookingAt = true;
                                 }
@@ -607,13 +606,13 @@ namespace RaltaRio.JOTDR
 
                         if (thisSoldierGroup == currentMoveGroup)
                         {
-                            Vector3 cross1 = Vector3.TransformCoordinate(new Vector3(0, 0, -1), physicsBody.Rotation);
-                            Vector3 cross2 = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationQuaternion(new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w)));
+                            Vector3 currentDirection = Vector3.TransformCoordinate(new Vector3(0, 0, -1), physicsBody.Rotation);
+                            Vector3 targetDirection = Vector3.TransformCoordinate(new Vector3(0, 0, -1), Matrix.RotationQuaternion(new Quaternion(ogreSceneNode.Orientation.x, ogreSceneNode.Orientation.y, ogreSceneNode.Orientation.z, ogreSceneNode.Orientation.w)));
 
-                            cross1.Normalize();
-                            cross2.Normalize();
+                            currentDirection.Normalize();
+                            targetDirection.Normalize();
 
-                            if (Vector3.Dot(cross1, cross2) > 0.7f)
+                            if (Vector3.Dot(currentDirection, targetDirection) > 0.7f)
                             {
                                 alreadyLookingAt = true;
                             }
