@@ -326,8 +326,7 @@ namespace RaltaRio.JOTDR
             // Handle slide movement from Geom collisions
             if (slideVector != null)
             {
-                Vector3 tempSlideVector = slideVector.Value;
-                physicsBody.Position = physicsBody.Position + tempSlideVector;
+                physicsBody.Position = physicsBody.Position + slideVector.Value;
 
                 // Reset slideVector
                 slideVector = null;
@@ -473,16 +472,16 @@ namespace RaltaRio.JOTDR
                         }
                         else if (inputEvent.GetType() == typeof(MousePressEvent))
                         {
-                            if (((MousePressEvent)inputEvent).buttonID == 16)
+                            if (((MousePressEvent)inputEvent).buttonID == (int)MouseButtonID.MB_Left)
                             {
-                                if (timeSinceLastFireball >= 1f)
+                                if (timeSinceLastFireball >= fireballRechargeTime)
                                 {
                                     Vector3 fireballStartPosition = physicsBody.Position + Vector3.TransformCoordinate(new Vector3(0f, 0f, -30f), physicsBody.Rotation);
                                     level.AddObject(new FireBall(sceneManager, physicsWorld, physicsSpace, level, physicsBody.Rotation, fireballStartPosition, this, velocity));
                                     timeSinceLastFireball = 0f;
                                 }
                             }
-                            else if (((MousePressEvent)inputEvent).buttonID == 32)
+                            else if (((MousePressEvent)inputEvent).buttonID == (int)MouseButtonID.MB_Right)
                             {
                                 // move dragon up
                                 flyingUpTime = 2.5f;
@@ -684,19 +683,19 @@ namespace RaltaRio.JOTDR
                         }
                         if (flyingUpTime_IndividualFlap != null)
                         {
-                            float verticalSpeed;
+                            float liftTime;
                             float warpUpSpeed = flyingUpTime_IndividualFlap.Value;
                             flyingUpTime_IndividualFlap -= timeSinceLastFrame;
                             if (flyingUpTime_IndividualFlap <= 0f && flyingUpTime_IndividualFlap != null)
                             {
                                 flyingUpTime_IndividualFlap = null;
-                                verticalSpeed = warpUpSpeed;
+                                liftTime = warpUpSpeed;
                             }
                             else
                             {
-                                verticalSpeed = timeSinceLastFrame;
+                                liftTime = timeSinceLastFrame;
                             }
-                            physicsBody.Position = new Vector3(physicsBody.Position.X + (velocity.X * timeSinceLastFrame), physicsBody.Position.Y + (velocity.Y * timeSinceLastFrame) + (100f * verticalSpeed * warpUpSpeed), physicsBody.Position.Z + (velocity.Z * timeSinceLastFrame));
+                            physicsBody.Position = new Vector3(physicsBody.Position.X + (velocity.X * timeSinceLastFrame), physicsBody.Position.Y + (velocity.Y * timeSinceLastFrame) + (100f * liftTime * warpUpSpeed), physicsBody.Position.Z + (velocity.Z * timeSinceLastFrame));
                         }
                         else
                         {
@@ -957,9 +956,9 @@ namespace RaltaRio.JOTDR
             // Calculate neckPitch
             
             // Maximum neck angle
-            float steps = 20;
+            float maxNeckAngle = 20;
 
-            float maxMaximumSteps = steps / 4;
+            float percentageNeckAngle = maxNeckAngle / 4;
 
             // The time it takes to adjust to b from a
             float movementTime = 0.1f;
@@ -1008,10 +1007,10 @@ namespace RaltaRio.JOTDR
 
             HeadPosition headPosition = new HeadPosition();
             headPosition.time = timeSinceLastFrame;
-            headPosition.pitch = maxMaximumSteps * pitchRemaining * speed;
-            headPosition.roll = maxMaximumSteps * rollRemaining * speed;
-            headPosition.orientation = Quaternion.RotationYawPitchRoll((new Degree(maxMaximumSteps * -rollRemaining * speed / 2f)).ValueRadians(), (new Degree(maxMaximumSteps * pitchRemaining * speed)).ValueRadians(), (new Degree(maxMaximumSteps * rollRemaining * speed)).ValueRadians()) * Quaternion.RotationAxis(new Vector3(1, 0, 0), (new Degree((-flappingAdjustment))).ValueRadians());
-            headPosition.tailOrientation = Quaternion.RotationYawPitchRoll((new Degree(maxMaximumSteps * -rollRemaining * speed / 2f)).ValueRadians(), (new Degree(maxMaximumSteps * -pitchRemaining * speed)).ValueRadians(), (new Degree(maxMaximumSteps * rollRemaining * speed)).ValueRadians()) * Quaternion.RotationAxis(new Vector3(1, 0, 0), (new Degree((flappingAdjustment))).ValueRadians());
+            headPosition.pitch = percentageNeckAngle * pitchRemaining * speed;
+            headPosition.roll = percentageNeckAngle * rollRemaining * speed;
+            headPosition.orientation = Quaternion.RotationYawPitchRoll((new Degree(percentageNeckAngle * -rollRemaining * speed / 2f)).ValueRadians(), (new Degree(percentageNeckAngle * pitchRemaining * speed)).ValueRadians(), (new Degree(percentageNeckAngle * rollRemaining * speed)).ValueRadians()) * Quaternion.RotationAxis(new Vector3(1, 0, 0), (new Degree((-flappingAdjustment))).ValueRadians());
+            headPosition.tailOrientation = Quaternion.RotationYawPitchRoll((new Degree(percentageNeckAngle * -rollRemaining * speed / 2f)).ValueRadians(), (new Degree(percentageNeckAngle * -pitchRemaining * speed)).ValueRadians(), (new Degree(percentageNeckAngle * rollRemaining * speed)).ValueRadians()) * Quaternion.RotationAxis(new Vector3(1, 0, 0), (new Degree((flappingAdjustment))).ValueRadians());
             headPositions.AddFirst(headPosition);
 
             // Remove excess headPositions
@@ -1029,9 +1028,9 @@ namespace RaltaRio.JOTDR
                 headPositionNode = nextHeadPositionNode;
             }
 
-            string[] instructions = { "011", "010", "009", "008", "007", "001", "002", "003", "004", "005", "006" };
+            string[] boneList = { "011", "010", "009", "008", "007", "001", "002", "003", "004", "005", "006" };
 
-            int instructionNumber = 0;
+            int boneIndex = 0;
 
             // Position of step being processed
             float progress = 0f;
@@ -1046,21 +1045,21 @@ namespace RaltaRio.JOTDR
             LinkedListNode<HeadPosition> previousPositionNode = headPositions.First;
             Quaternion orientation;
 
-            while (previousPositionNode != null && previousPositionNode.Next != null && instructionNumber < instructions.Length)
+            while (previousPositionNode != null && previousPositionNode.Next != null && boneIndex < boneList.Length)
             {
-                if (progress + previousPositionNode.Value.time >= instructionNumber * movementTime)
+                if (progress + previousPositionNode.Value.time >= boneIndex * movementTime)
                 {
-                    Bone segmentBone = ogreEntity.Skeleton.GetBone("Bone." + instructions[instructionNumber]);
+                    Bone segmentBone = ogreEntity.Skeleton.GetBone("Bone." + boneList[boneIndex]);
                     segmentBone.SetManuallyControlled(true);
                     segmentBone.Orientation = segmentBone.InitialOrientation;
-                    float ratio = ((instructionNumber * movementTime) - progress) / previousPositionNode.Value.time;
+                    float ratio = ((boneIndex * movementTime) - progress) / previousPositionNode.Value.time;
 
                     float effectivePitch = (previousPositionNode.Value.pitch * ratio) + (previousPositionNode.Next.Value.pitch * (1 - ratio));
                     float effectiveRoll = (previousPositionNode.Value.roll * ratio) + (previousPositionNode.Next.Value.roll * (1 - ratio));
 
                     // Select rotations
                     Quaternion orientation0, orientation1, orientation2, orientation3, orientation4;
-                    if (instructionNumber > 4)
+                    if (boneIndex > 4)
                     {
                         orientation1 = previousPositionNode.Value.tailOrientation;
                     }
@@ -1073,7 +1072,7 @@ namespace RaltaRio.JOTDR
                     {
                         orientation0 = Quaternion.Identity;
                     }
-                    else if (instructionNumber > 4)
+                    else if (boneIndex > 4)
                     {
                         orientation0 = previousPositionNode.Previous.Value.tailOrientation;
                     }
@@ -1082,7 +1081,7 @@ namespace RaltaRio.JOTDR
                         orientation0 = previousPositionNode.Previous.Value.orientation;
                     }
 
-                    if (instructionNumber > 4)
+                    if (boneIndex > 4)
                     {
                         orientation2 = previousPositionNode.Value.tailOrientation;
                     }
@@ -1091,7 +1090,7 @@ namespace RaltaRio.JOTDR
                         orientation2 = previousPositionNode.Value.orientation;
                     }
 
-                    if (instructionNumber > 4)
+                    if (boneIndex > 4)
                     {
                         orientation3 = previousPositionNode.Next.Value.tailOrientation;
                     }
@@ -1104,7 +1103,7 @@ namespace RaltaRio.JOTDR
                     {
                         orientation4 = Quaternion.Identity;
                     }
-                    else if (instructionNumber > 4)
+                    else if (boneIndex > 4)
                     {
                         orientation4 = previousPositionNode.Next.Next.Value.tailOrientation;
                     }
@@ -1118,14 +1117,14 @@ namespace RaltaRio.JOTDR
                     orientation = Quaternion.Squad(orientation1, q0, q1, q2, ratio);
                     segmentBone.Orientation *= new Math3D.Quaternion(orientation.W, orientation.X, orientation.Y, orientation.Z);
 
-                    if (instructionNumber <= 4)
+                    if (boneIndex <= 4)
                     {
                         orientationPitch += effectivePitch;
                         orientationRoll += effectiveRoll;
                     }
-                    instructionNumber++;
+                    boneIndex++;
                 }
-                if (progress + previousPositionNode.Value.time < instructionNumber * movementTime)
+                if (progress + previousPositionNode.Value.time < boneIndex * movementTime)
                 {
                     progress += previousPositionNode.Value.time;
                     previousPositionNode = previousPositionNode.Next;
@@ -1174,17 +1173,17 @@ namespace RaltaRio.JOTDR
 
             ogreSceneNode.Translate(0f, flappingAdjustment, 0f, Node.TransformSpace.TS_LOCAL);
 
-            Math3D.Vector3 newCameraPosition;
+            Math3D.Vector3 cameraVelocity;
             if (cameraPreviousPosition == null)
             {
-                newCameraPosition = new Math3D.Vector3(0f, 0f, 0f);
+                cameraVelocity = new Math3D.Vector3(0f, 0f, 0f);
             }
             else
             {
-                newCameraPosition = (new Math3D.Vector3(camera.Position.x - cameraPreviousPosition.Value.x, camera.Position.y - cameraPreviousPosition.Value.y, camera.Position.z - cameraPreviousPosition.Value.z)) / timeSinceLastFrame * 0.2f;
+                cameraVelocity = (new Math3D.Vector3(camera.Position.x - cameraPreviousPosition.Value.x, camera.Position.y - cameraPreviousPosition.Value.y, camera.Position.z - cameraPreviousPosition.Value.z)) / timeSinceLastFrame * 0.2f;
             }
             cameraPreviousPosition = camera.Position;
-            level.mainApplication.soundController.SetListener(camera.Position.x, camera.Position.y, camera.Position.z, newCameraPosition.x, newCameraPosition.y, newCameraPosition.z, physicsBody.Rotation);
+            level.mainApplication.soundController.SetListener(camera.Position.x, camera.Position.y, camera.Position.z, cameraVelocity.x, cameraVelocity.y, cameraVelocity.z, physicsBody.Rotation);
 
             if (level.windInstance != null)
             {
