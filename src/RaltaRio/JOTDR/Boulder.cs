@@ -46,8 +46,8 @@ namespace RaltaRio.JOTDR
 			ogreEntity = sceneManager.CreateEntity("boulder" + boulderID, "boulder.mesh");
 
 			orientation =
-				Matrix.RotationAxis(new Vector3(1f, 0f, 0f), (float) new Degree(angle).ValueRadians()) *
-				Matrix.RotationAxis(new Vector3(0f, 1f, 0f), (float) new Degree(-5f + (float) (10.0 * level.GetRandomNumber())).ValueRadians()) *
+				Matrix.RotationAxis(new Vector3(1f, 0f, 0f), new Degree(angle).ValueRadians()) *
+				Matrix.RotationAxis(new Vector3(0f, 1f, 0f), new Degree(-5f + (float) (10.0 * level.GetRandomNumber())).ValueRadians()) *
 				orientation;
 
 			SetupObject(
@@ -55,7 +55,7 @@ namespace RaltaRio.JOTDR
 				physicsBody,
 				"boulder" + boulderID,
 				ObjectSide.Neutral,
-				(MovableObject) ogreEntity,
+				ogreEntity,
 				position,
 				orientation,
 				new Vector3(0f, 0f, 0f),
@@ -65,9 +65,9 @@ namespace RaltaRio.JOTDR
 				null);
 
 			ogreParticleSystem = sceneManager.CreateParticleSystem("boulderflame" + boulderID, "BoulderFlame");
-			ogreSceneNode.AttachObject((MovableObject) ogreParticleSystem);
+			ogreSceneNode.AttachObject(ogreParticleSystem);
 			ogreParticleSystem2 = sceneManager.CreateParticleSystem("bouldersmoke" + boulderID, "BoulderSmoke");
-			ogreSceneNode.AttachObject((MovableObject) ogreParticleSystem2);
+			ogreSceneNode.AttachObject(ogreParticleSystem2);
 
 			physicsBody.Velocity = Vector3.TransformCoordinate(new Vector3(0f, 0f, (initialVelocity + 1f * (float) level.GetRandomNumber()) * -1f), physicsBody.Rotation);
 
@@ -90,7 +90,7 @@ namespace RaltaRio.JOTDR
 
 		private void physicsShape_Collide(ContactEventArgs eventArgs)
 		{
-			bool hitPlayer = false;
+			bool hitTarget = false;
 
 			if (eventArgs.CollidingGeom.UserData == generatingObject)
 			{
@@ -100,17 +100,17 @@ namespace RaltaRio.JOTDR
 
 			if (eventArgs.CollidingGeom.UserData.GetType() == typeof(PlayerDragon))
 			{
-				hitPlayer = true;
+				hitTarget = true;
 				((PlayerDragon) eventArgs.CollidingGeom.UserData).RemoveHitPoints(10f);
 			}
 			if (eventArgs.CollidingGeom.UserData.GetType() == typeof(NonPlayerDragon))
 			{
-				hitPlayer = true;
+				hitTarget = true;
 				((NonPlayerDragon) eventArgs.CollidingGeom.UserData).RemoveHitPoints(10f);
 			}
 			if (eventArgs.CollidingGeom.UserData.GetType() == typeof(Soldier))
 			{
-				hitPlayer = true;
+				hitTarget = true;
 				((Soldier) eventArgs.CollidingGeom.UserData).RemoveHitPoints(10f);
 			}
 
@@ -119,7 +119,7 @@ namespace RaltaRio.JOTDR
 				Finish(null);
 			}
 
-			AddCollision((GameObject) eventArgs.CollidingGeom.UserData, hitPlayer, eventArgs);
+			AddCollision((GameObject) eventArgs.CollidingGeom.UserData, hitTarget, eventArgs);
 		}
 
 		private void Finish(Vector3? position)
@@ -179,9 +179,9 @@ namespace RaltaRio.JOTDR
 				return;
 			}
 
-			float th = level.GetLandscapeHeight(physicsBody.Position.X, physicsBody.Position.Z);
+			float landscapeHeight = level.GetLandscapeHeight(physicsBody.Position.X, physicsBody.Position.Z);
 
-			if (physicsBody.Position.Y < th)
+			if (physicsBody.Position.Y < landscapeHeight)
 			{
 				Vector3? rayIntersection = level.GetLandscapeRayIntersection(
 					physicsBody.Position,

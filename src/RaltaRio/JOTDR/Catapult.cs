@@ -111,7 +111,7 @@ namespace RaltaRio.JOTDR
             ogreParticleSceneNode.AttachObject(ogreParticleSystem);
             ogreParticleSceneNode.SetPosition(new Math3D.Vector3(
                 body.Position.X, body.Position.Y, body.Position.Z));
-            ogreParticleSystem.GetEmitter((ushort)0).EmissionRate = 0f;
+            ogreParticleSystem.GetEmitter(0).EmissionRate = 0f;
         }
 
         public void RemoveHitPoints(float pointsToRemove)
@@ -126,7 +126,7 @@ namespace RaltaRio.JOTDR
                 hitPoints = 0;
                 IsTarget = false;
                 hitParticleTime = null;
-                ogreParticleSystem.GetEmitter((ushort)0).EmissionRate = 6000f;
+                ogreParticleSystem.GetEmitter(0).EmissionRate = 6000f;
                 CleanUp();
 
                 if (level.teleportSound != null)
@@ -155,7 +155,7 @@ namespace RaltaRio.JOTDR
             else
             {
                 hitParticleTime = 0.3f;
-                ogreParticleSystem.GetEmitter((ushort)0).EmissionRate = 1000f;
+                ogreParticleSystem.GetEmitter(0).EmissionRate = 1000f;
             }
         }
 
@@ -212,7 +212,7 @@ namespace RaltaRio.JOTDR
                 if (hitParticleTime <= 0f && hitParticleTime != null)
                 {
                     hitParticleTime = null;
-                    ogreParticleSystem.GetEmitter((ushort)0).EmissionRate = 0f;
+                    ogreParticleSystem.GetEmitter(0).EmissionRate = 0f;
                 }
             }
 

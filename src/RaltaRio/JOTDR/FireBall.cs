@@ -61,7 +61,7 @@ namespace RaltaRio.JOTDR
 				physicsBody,
 				"fireball" + fireBallID,
 				ObjectSide.Neutral,
-				(MovableObject) ogreParticleSystem,
+				ogreParticleSystem,
 				position,
 				orientation,
 				new Vector3(0f, 0f, 0f),
@@ -190,11 +190,11 @@ namespace RaltaRio.JOTDR
 
 			flightTime += timeSinceLastFrame;
 
-			float th = level.GetLandscapeHeight(physicsBody.Position.X, physicsBody.Position.Z);
+			float landscapeHeight = level.GetLandscapeHeight(physicsBody.Position.X, physicsBody.Position.Z);
 
-			if (physicsBody.Position.Y <= th)
+			if (physicsBody.Position.Y <= landscapeHeight)
 			{
-				Finish(new Vector3(physicsBody.Position.X, th, physicsBody.Position.Z));
+				Finish(new Vector3(physicsBody.Position.X, landscapeHeight, physicsBody.Position.Z));
 			}
 			else if (flightTime >= maxFlightTime)
 			{

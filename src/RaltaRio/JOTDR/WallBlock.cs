@@ -97,10 +97,10 @@ namespace RaltaRio.JOTDR {
 				}
 				// for some reason we are calculating mass, but then changing it back to sphere below!
 				physicsBody.Mass = ODE.Mass.SphereTotal(3.0f, 1.0f);
-				base.SetupObject(physicsShape, physicsBody, ("wallblock" +blockID), ObjectSide.Neutral, (OgreDotNet.MovableObject) ogreEntity, position, rotation + yAngle, new Vector3(0.0f, 0.0f, 0.0f), new Vector3(1.0f, 1.0f, 1.0f), null, null, null);
+				base.SetupObject(physicsShape, physicsBody, ("wallblock" +blockID), ObjectSide.Neutral, ogreEntity, position, rotation + yAngle, new Vector3(0.0f, 0.0f, 0.0f), new Vector3(1.0f, 1.0f, 1.0f), null, null, null);
 			}
 			else {
-				base.SetupObject(physicsShape, null, ("wallblock" +blockID), ObjectSide.Neutral, (OgreDotNet.MovableObject) ogreEntity, position, rotation + yAngle, new Vector3(0.0f, 0.0f, 0.0f), new Vector3(1.0f, 1.0f, 1.0f), null, null, null);
+				base.SetupObject(physicsShape, null, ("wallblock" +blockID), ObjectSide.Neutral, ogreEntity, position, rotation + yAngle, new Vector3(0.0f, 0.0f, 0.0f), new Vector3(1.0f, 1.0f, 1.0f), null, null, null);
 			}
 			blockID++;
 			if ( blockID > 10000 ) {
