@@ -155,12 +155,11 @@ namespace RaltaRio.GUI
 
             LinkedList<Glyph> glyphs = LoadFontDef();
 
-            float lowestLength = 0.0f;
+            float lineLength = 0.0f;
             float currentLength;
             int counter = 0; //Position in string
             int subStringStart = 0; //Start position in string to add from previous lines
-            int whiteSpaceSearch = -1;
-            char currentChar;
+            int lastSpaceIndex = -1;
             float u1, u2, v1, v2;
             u1 = u2 = v1 = v2 = 0;
             bool hasBeenAWordLastTime = false;
@@ -175,7 +174,7 @@ namespace RaltaRio.GUI
                     counter++;
                     subStringStart = counter;
 
-                    lowestLength = 0.0f;
+                    lineLength = 0.0f;
                     hasBeenAWordLastTime = false;
                     justTriggeredWidth = false;
 
@@ -186,7 +185,7 @@ namespace RaltaRio.GUI
                 {
                     if (hasBeenAWordLastTime == true)
                     {
-                        whiteSpaceSearch = counter;
+                        lastSpaceIndex = counter;
                     }
                 }
                 else
@@ -199,8 +198,7 @@ namespace RaltaRio.GUI
                     bool characterFound = false;
                     foreach (Glyph g in glyphs)
                     {
-                        currentChar = g.character;
-                        if (currentChar == sourceText[counter])
+                        if (g.character == sourceText[counter])
                         {
                             u1 = g.u1;
                             u2 = g.u2;
@@ -238,21 +236,21 @@ namespace RaltaRio.GUI
                 if (currentLength >= width)
                     throw new CharacterWidthTooLargeException();
 
-                if (currentLength + lowestLength > width)
+                if (currentLength + lineLength > width)
                 {
-                    if (whiteSpaceSearch < subStringStart)
+                    if (lastSpaceIndex < subStringStart)
                     {
                         wrappedText.Append(sourceText.Substring(subStringStart, counter - subStringStart));
                         subStringStart = counter;
                     }
                     else
                     {
-                        wrappedText.Append(sourceText.Substring(subStringStart, whiteSpaceSearch - subStringStart));
-                        subStringStart = counter = whiteSpaceSearch + 1;
+                        wrappedText.Append(sourceText.Substring(subStringStart, lastSpaceIndex - subStringStart));
+                        subStringStart = counter = lastSpaceIndex + 1;
                     }
 
                     wrappedText.Append("\n");
-                    lowestLength = 0.0f;
+                    lineLength = 0.0f;
                     hasBeenAWordLastTime = false;
                     justTriggeredWidth = true;
                     continue;
@@ -262,7 +260,7 @@ namespace RaltaRio.GUI
                     wrappedText.Append(sourceText.Substring(subStringStart));
                     break;
                 }
-                lowestLength += currentLength;
+                lineLength += currentLength;
                 counter++;
             }
             return wrappedText.ToString();
@@ -270,8 +268,7 @@ namespace RaltaRio.GUI
 
         internal string CleanText(string text)
         {
-            string returnValue = text.Replace("\t", "").Replace("\r", "").Replace("\n ", " ").Replace("~\n", "~");
-            return returnValue.Trim('\n').Replace("\n", " ").Replace("~", "\n");
+            return text.Replace("\t", "").Replace("\r", "").Replace("\n ", " ").Replace("~\n", "~").Trim('\n').Replace("\n", " ").Replace("~", "\n");
         }
 
         private GUIItem GetItemToNotify()

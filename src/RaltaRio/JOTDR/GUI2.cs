@@ -620,8 +620,8 @@ namespace RaltaRio.JOTDR {
         public void CreateDemoPage(Application application, int screenWidth, int screenHeight) {
             this.demoPageOverlay = new Overlay(this.guiSystem, 6);
             this.demoPageContainer = new Container(this.demoPageOverlay, null, 0f, 0f, 1f, 1f, "GUI/background", 1f);
-            float widthRatio = (float)1024 / (float)screenWidth;
-            float heightRatio = (float)768 / (float)screenHeight;
+            float widthRatio = (float)1024 / screenWidth;
+            float heightRatio = (float)768 / screenHeight;
             float width;
             float height;
             if (heightRatio <= widthRatio) {
