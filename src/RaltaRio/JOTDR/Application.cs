@@ -9,7 +9,7 @@ using ODE.Geoms;
 using Microsoft.DirectX;
 using System.Drawing;
 using System.Windows.Forms;
-using EventHandler = OgreDotNet.EventHandler; // to stop conflicting with RaltaRio.MistForms.EventHandler
+using EventHandler = OgreDotNet.EventHandler; // to stop conflicting with System.EventHandler
 using Vector3 = Math3D.Vector3;
 using System.Security.Cryptography;
 using System.Xml;
@@ -314,22 +314,22 @@ namespace RaltaRio.JOTDR
 
                 miscTranslations = GetMiscTranslations();
 
-                string[] folders;
+                string[] storyFiles;
                 try
                 {
-                    folders = Directory.GetFiles("stories", "*.story.xml", SearchOption.AllDirectories);
+                    storyFiles = Directory.GetFiles("stories", "*.story.xml", SearchOption.AllDirectories);
                     basicStoryInformation = new LinkedList<Story>();
-                    foreach (string story in folders)
+                    foreach (string storyFile in storyFiles)
                     {
-                        if (story.EndsWith(".story.xml"))
+                        if (storyFile.EndsWith(".story.xml"))
                         {
                             XmlDocument storyXml = new XmlDocument();
-                            storyXml.Load(story);
+                            storyXml.Load(storyFile);
                             XmlNodeList storyNode = storyXml.GetElementsByTagName("story");
-                            XmlNodeList translations = GetStoryTranslation(story, storyNode.Item(0).Attributes["originalLanguageID"].Value);
+                            XmlNodeList translations = GetStoryTranslation(storyFile, storyNode.Item(0).Attributes["originalLanguageID"].Value);
 
                             Story newStory = new Story();
-                            FileInfo fi = new FileInfo(story);
+                            FileInfo fi = new FileInfo(storyFile);
                             newStory.storyID = fi.Name.Substring(0, fi.Name.Length - 10); // Remove ".story.xml"
                             newStory.fullPath = fi.DirectoryName;
                             newStory.name = GetTranslationText(translations, storyNode.Item(0).Attributes["nameTextID"].Value);
@@ -665,20 +665,20 @@ namespace RaltaRio.JOTDR
         {
             try
             {
-                string[] folders = Directory.GetFiles(".", "ProgramText.*.xml", SearchOption.TopDirectoryOnly);
-                foreach (string folder in folders)
+                string[] files = Directory.GetFiles(".", "ProgramText.*.xml", SearchOption.TopDirectoryOnly);
+                foreach (string file in files)
                 {
-                    if (folder.EndsWith(".xml"))
+                    if (file.EndsWith(".xml"))
                     {
-                        string folderToUse;
-                        if (folder.StartsWith("." + Path.DirectorySeparatorChar))
-                            folderToUse = folder.Substring(2);
+                        string fileName;
+                        if (file.StartsWith("." + Path.DirectorySeparatorChar))
+                            fileName = file.Substring(2);
                         else
-                            folderToUse = folder;
-                        if (folderToUse.Length <= 16) // length("ProgramText..xml")
+                            fileName = file;
+                        if (fileName.Length <= 16) // length("ProgramText..xml")
                             break;
                         XmlDocument textDocument = new XmlDocument();
-                        textDocument.Load(folder);
+                        textDocument.Load(file);
                         XmlNodeList textNodes = textDocument.GetElementsByTagName("text");
                         string languageName = null;
                         foreach (XmlNode node in textNodes)
@@ -692,7 +692,7 @@ namespace RaltaRio.JOTDR
                         if (languageName == null || languageName == "")
                             break;
                         // 12 = length("ProgramText.")
-                        string languageCode = folderToUse.Substring(12, folderToUse.Length - 16);
+                        string languageCode = fileName.Substring(12, fileName.Length - 16);
                         progSettings.languages.AddLast(new Language(languageCode, languageName));
                     }
                 }
@@ -720,22 +720,20 @@ namespace RaltaRio.JOTDR
         {
             try
             {
-                string folder;
-                folder = storyFile.Substring(0, storyFile.Length - 3) + userSettings.language + ".xml"; // 3 = length("xml")
-                if (File.Exists(folder))
+                string translationFile;
+                translationFile = storyFile.Substring(0, storyFile.Length - 3) + userSettings.language + ".xml"; // 3 = length("xml")
+                if (File.Exists(translationFile))
                 {
                     XmlDocument document = new XmlDocument();
-                    document.Load(folder);
-                    XmlNodeList nodes = document.GetElementsByTagName("text");
-                    return nodes;
+                    document.Load(translationFile);
+                    return document.GetElementsByTagName("text");
                 }
-                folder = storyFile.Substring(0, storyFile.Length - 3) + originalLanguageID + ".xml";
-                if (File.Exists(folder))
+                translationFile = storyFile.Substring(0, storyFile.Length - 3) + originalLanguageID + ".xml";
+                if (File.Exists(translationFile))
                 {
                     XmlDocument document = new XmlDocument();
-                    document.Load(folder);
-                    XmlNodeList nodes = document.GetElementsByTagName("text");
-                    return nodes;
+                    document.Load(translationFile);
+                    return document.GetElementsByTagName("text");
                 }
             }
             catch
@@ -748,25 +746,23 @@ namespace RaltaRio.JOTDR
         {
             try
             {
-                string folder;
+                string translationFile;
                 if (userSettings.language != null)
                 {
-                    folder = "ProgramText." + userSettings.language + ".xml";
-                    if (File.Exists(folder))
+                    translationFile = "ProgramText." + userSettings.language + ".xml";
+                    if (File.Exists(translationFile))
                     {
                         XmlDocument document = new XmlDocument();
-                        document.Load(folder);
-                        XmlNodeList nodes = document.GetElementsByTagName("text");
-                        return nodes;
+                        document.Load(translationFile);
+                        return document.GetElementsByTagName("text");
                     }
                 }
-                folder = "ProgramText.english.xml";
-                if (File.Exists(folder))
+                translationFile = "ProgramText.english.xml";
+                if (File.Exists(translationFile))
                 {
                     XmlDocument document = new XmlDocument();
-                    document.Load(folder);
-                    XmlNodeList nodes = document.GetElementsByTagName("text");
-                    return nodes;
+                    document.Load(translationFile);
+                    return document.GetElementsByTagName("text");
                 }
             }
             catch
@@ -1001,9 +997,9 @@ namespace RaltaRio.JOTDR
         {
             Entity entity = mSceneManager.CreateEntity("title_object", "logo.mesh");
 
-            SceneNode mWorldObjectNode = mSceneManager.GetRootSceneNode().CreateChildSceneNode("overlaytest");
-            mWorldObjectNode.SetPosition(0.0f, 0.0f, -25.0f);
-            mWorldObjectNode.AttachObject(entity);
+            SceneNode titleObjectNode = mSceneManager.GetRootSceneNode().CreateChildSceneNode("overlaytest");
+            titleObjectNode.SetPosition(0.0f, 0.0f, -25.0f);
+            titleObjectNode.AttachObject(entity);
 
             Light light = mSceneManager.CreateLight("title_light");
             light.SetLightType(Light.LightTypes.LT_POINT);
