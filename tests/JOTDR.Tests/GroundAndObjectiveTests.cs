@@ -36,7 +36,7 @@ namespace JOTDR.Tests
             }
         }
 
-        private Soldier Soldiers(float x, float z, ObjectSide side)
+        private Soldier AddSoldier(float x, float z, ObjectSide side)
         {
             h.Level.CreateSoldiers(x, z, 2, 2, 1, 1, "soldier" + x + "_" + z + "_", side, 0, 10, "soldier", null);
             List<Soldier> soldiers = h.All<Soldier>();
@@ -51,9 +51,9 @@ namespace JOTDR.Tests
             h.App.userSettings.difficultyLevel = difficulty;
             h.Set("random", new FixedRandom(0.6));
             h.Player(new Vector3(1000, 1000, 1000), 0, 100);
-            Soldier ours = Soldiers(4999, 4999, ObjectSide.WithPlayer);
-            Soldier near = Soldiers(4999, 4939, ObjectSide.AgainstPlayer);
-            Soldier far = Soldiers(4999, 4699, ObjectSide.AgainstPlayer);
+            Soldier ours = AddSoldier(4999, 4999, ObjectSide.WithPlayer);
+            Soldier near = AddSoldier(4999, 4939, ObjectSide.AgainstPlayer);
+            Soldier far = AddSoldier(4999, 4699, ObjectSide.AgainstPlayer);
             h.Play();
             // The near enemy thinks first and leads the fight; at 0.6 the leader lands the last blow on Normal, and on
             // Easy only when on the player's side.
@@ -80,7 +80,7 @@ namespace JOTDR.Tests
         {
             h.Set("random", new FixedRandom(0.5));
             h.Player(new Vector3(1000, 1000, 1000), 0, 100);
-            Soldier ours = Soldiers(4999, 4999, ObjectSide.WithPlayer);
+            Soldier ours = AddSoldier(4999, 4999, ObjectSide.WithPlayer);
             Catapult catapult = h.Add(new Catapult(h.Scene, h.World, h.Space, h.Level, "catapult1", new Vector3(5000, 0, 4900),
                 ObjectSide.AgainstPlayer, 0, 20, 45, 100, "red"));
             h.Play();
@@ -183,7 +183,7 @@ namespace JOTDR.Tests
                 case "noEnemies":
                     h.Set("objectiveWinWhenNoEnemies", true);
                     h.Set("objectiveWinWhenNoEnemiesMessage", message);
-                    leaving = Soldiers(2000, 2000, ObjectSide.AgainstPlayer);
+                    leaving = AddSoldier(2000, 2000, ObjectSide.AgainstPlayer);
                     break;
                 case "timeLimit":
                     h.Set("objectiveTime", true);

@@ -39,7 +39,7 @@ namespace JOTDR.Tests
             h.Play();
             h.Input.InjectMouseMove(0, -1000);
             h.Frames(1, 0.05f);
-            Click(16);
+            Click((uint)MouseButtonID.MB_Left);
             h.Frames(1, 0.05f);
             return player;
         }
@@ -68,15 +68,15 @@ namespace JOTDR.Tests
         {
             PlayerDragon player = h.Player(new Vector3(5000, 500, 5000), 0, 100);
             h.Play();
-            Click(16);
+            Click((uint)MouseButtonID.MB_Left);
             h.Frames(2, 0.05f);
-            Click(16);
+            Click((uint)MouseButtonID.MB_Left);
             h.Frames(1, 0.05f);
             Assert.Single(FireBalls(player));
             Assert.Equal(0.1f, h.App.gui.inGameFireball.Progress, 3);
             h.Frames(19, 0.05f);
             Assert.Equal(1f, h.App.gui.inGameFireball.Progress, 3);
-            Click(16);
+            Click((uint)MouseButtonID.MB_Left);
             h.Frames(1, 0.05f);
             Assert.Equal(2, FireBalls(player).Count);
         }
@@ -92,7 +92,7 @@ namespace JOTDR.Tests
                 enemy = h.Dragon(ObjectSide.AgainstPlayer, new Vector3(5000, 100, 4800), 0, 20, false);
                 h.Player(new Vector3(5000, 100, 5000), 0, 100);
                 h.Play();
-                Click(16);
+                Click((uint)MouseButtonID.MB_Left);
             }
             else
             {
@@ -103,7 +103,7 @@ namespace JOTDR.Tests
             Assert.Equal(10f, AppHarness.Field<float>(enemy, "hitPoints"));
             Assert.True(enemy.IsTarget);
             h.Frames(1, 0.05f);
-            Click(16);
+            Click((uint)MouseButtonID.MB_Left);
             h.Frames(20, 0.05f);
             Assert.Equal(0f, AppHarness.Field<float>(enemy, "hitPoints"));
             Assert.False(enemy.IsTarget);
@@ -120,7 +120,7 @@ namespace JOTDR.Tests
             h.Begin("Long ago", "Hold the castle");
             h.Frames(1, 0.1f);
             h.Input.InjectMouseMove(50, 50);
-            h.Input.InjectMouseUp(16);
+            h.Input.InjectMouseUp((uint)MouseButtonID.MB_Left);
             h.Input.InjectKeyRelease(KeyCode.KC_A, 'a');
             h.Frames(1, 0.1f);
             Assert.Equal("Long ago", h.App.gui.storyText.Text);
@@ -185,7 +185,7 @@ namespace JOTDR.Tests
             h.Play();
             h.Frames(20, 0.05f);
             Assert.Equal(500f, player.PhysicsBody.Position.Y, 1);
-            Click(32);
+            Click((uint)MouseButtonID.MB_Right);
             h.Frames(40, 0.05f);
             Assert.True(player.PhysicsBody.Position.Y > 600);
         }
