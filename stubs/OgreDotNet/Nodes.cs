@@ -97,7 +97,7 @@ namespace OgreDotNet
         // The stand-in therefore takes the float as degrees, turning about the local Z axis.
         public void Roll(float degrees)
         {
-            Rotate(new Math3D.Vector3(0, 0, 1), new Radian(new Degree(degrees)), TransformSpace.TS_LOCAL);
+            Rotate(Math3D.Vector3.UnitZ, new Radian(new Degree(degrees)), TransformSpace.TS_LOCAL);
         }
 
         internal void Rotate(Math3D.Quaternion q, TransformSpace relativeTo)
@@ -202,7 +202,7 @@ namespace OgreDotNet
 
         public SceneNode CreateChildSceneNode()
         {
-            return CreateChildSceneNode((string)null);
+            return CreateChildSceneNode(null);
         }
 
         public SceneNode CreateChildSceneNode(string name)
